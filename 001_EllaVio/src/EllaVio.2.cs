@@ -162,7 +162,7 @@ public partial class StreamApp : Window
     public TableBadge captured;
     public BadgeSweep sweep;
     internal void CaptureTable() => sweep.owner.Run(CaptureTableAsync);
-    internal Task CaptureTableAsync() => sweep.owner.CaptureWindow(captured.Table);
+    internal Task CaptureTableAsync() => sweep.owner.CaptureTable(captured.Table);
     internal void ShowTable() => sweep.owner.QueueTableShow(captured,false);
     internal void SaveTableHand()
     {
@@ -208,7 +208,7 @@ public partial class StreamApp : Window
       var focus = Native.Windows().FirstOrDefault(IsLive)
           ?? owner.windows.SelectedItem as StreamWindow
           ?? throw new IOException("Mostrá una mesa antes de capturar su imagen.");
-      await owner.CaptureWindow(focus);
+      await owner.CaptureTable(focus);
     }
     internal bool IsLive(StreamWindow t) => t.Handle==owner.liveHandle;
     internal void SaveHand()

@@ -270,7 +270,7 @@ public partial class StreamApp : Window
     }
     async Task ShowObsWindow(StreamWindow win)
     {
-        if (await RestoreFocusSession(false)) { await PromoteFocusWindow(win); return; }
+        if (await RecoverFocusMosaic(false)) { await PromoteFocusWindow(win); return; }
         if (obs?.Connected != true) throw new Exception("Primero conectá OBS.");
         if (!Native.IsWindow(win.Handle)) throw new Exception("Elegí una ventana abierta.");
         if (Native.IsIconic(win.Handle)) throw new Exception("Restaurá la mesa antes de mostrarla.");
@@ -296,7 +296,7 @@ public partial class StreamApp : Window
     async Task Capture()
     {
         var win = windows.SelectedItem as StreamWindow; if (win == null) throw new Exception("Elegí una mesa.");
-        await CaptureWindow(win);
+        await CaptureTable(win);
     }
     static void Open(string path) { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
     async Task ImportImage(string path, bool finalTable = false)

@@ -1,4 +1,3 @@
-namespace EllaVio.App;
 
 using System.IO;
 using System.Windows;

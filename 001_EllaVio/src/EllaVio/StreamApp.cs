@@ -59,7 +59,7 @@ public partial class StreamApp : Window
         scheduleCard.Children.Add(new TextBlock{Text="GRILLA DE LA SESIÓN",FontSize=23,FontWeight=FontWeights.Bold,Foreground=B("#E9E9EF"),Margin=new Thickness(0,0,0,16)});
         var sessionTournaments=settings.Tournaments.Where(t=>t.SessionId==settings.CurrentSessionId).ToList();
         scheduleCard.Children.Add(new TextBlock{Text=$"{sessionTournaments.Count(t=>t.Status=="Jugando")} jugando · {sessionTournaments.Count(t=>t.Status=="Por abrir")} por abrir · {sessionTournaments.Count(t=>t.Status=="Cobré")} cobrados · {sessionTournaments.Count(t=>t.Status=="Afuera")} afuera",Foreground=B("#9295A1"),FontSize=14,Margin=new Thickness(0,0,0,10)});
-        foreach(var item in settings.Tournaments.Where(t=>t.SessionId==settings.CurrentSessionId).OrderBy(t=>StatusSortGroup(t.Status)).ThenBy(t=>t.Date).ThenBy(t=>t.Time))
+        foreach(var item in settings.Tournaments.Where(t=>t.SessionId==settings.CurrentSessionId).OrderBy(t=>StateRank(t.Status)).ThenBy(t=>t.Date).ThenBy(t=>t.Time))
         {
             var grid=new Grid{Margin=new Thickness(0,8,0,8)};
             grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(60)});

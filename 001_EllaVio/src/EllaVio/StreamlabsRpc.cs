@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.WebSockets; using System.Text; using System.Text.Json;
 
 namespace EllaVio;

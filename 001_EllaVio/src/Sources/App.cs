@@ -105,8 +105,6 @@ public partial class StreamApp : Window {
     internal static string OnlineManualUrl=>"https://manual.example/Guia-Stream.html";
     void OpenOnlineManual(){if(scheduleEditors.Count>0)SaveGrid();try{Process.Start(new ProcessStartInfo(OnlineManualUrl){UseShellExecute=true});}
         catch(Exception)            {feedback.Text="No se pudo abrir el navegador. Consultá https://manual.example/Guia-Stream.html. El manual online necesita conexión.";}}
-    internal void VerifyOnlineManual(){if(OnlineManualUrl!="https://manual.example/Guia-Stream.html"||!navButtons.ContainsKey("Manual de uso"))throw new Exception("Online manual missing");
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"online-manual-validation.txt"),"PASS: Stream online manual URL and sidebar button; no browser launched.");}
     void VerifyPasswordInput()
     {
         string log=Path.Combine(AppContext.BaseDirectory,"password-input-validation.txt");

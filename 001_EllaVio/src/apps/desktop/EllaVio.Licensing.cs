@@ -150,3 +150,7 @@ public static class IxdezoLicensePublicKey {
     public const string Modulus="t98iS54JXFZ/i8oH0rC2aDTkaw+rOsvRV1wbcyjzEefNzbbwNDHtTwajdj1zd083F6uFHGD8V/ntyQYTjU4dgDXs+QHNiAR8gKPj//2rITRAHt2r4Oe+nMWHJ4duORRAPfmFfGQtGrOtx2TaHYXcI/gPPEfSL+MHeLCUo2QSUZ9a77Q8KzN3R7FwP5Hwp8yNdUjWJ/w2LgTpO6zq5AUvGu31i7cY4LgYpLKM6eJeCCrGwzMk1CU12bDDoNMjakD8gq8TahOXP0S9ifCitPdoTdPHmlDo3BQnMbKd3gx2RI0dxTuv2B4BXtMZ+oT0/qj79W0gW63v1ZyY3niczklAK+LFqxy6eAds1G8YyhDa+k9Vp1LKixJt2ndc92E2DKvnyFzW3CTOLW2foxJfJOsOccxLHqh0RbiMoXT90H+4NTbPTjxhY/D1B9NB5myLT0LXIBrZ+TdNiNXEmt/H64UjGsGwecE7sjdeEYSi9TNAwr7U/q4PPA+rL7wN1C20jYtF";
     public const string Exponent="AQAB";
 }
+[DataContract] public sealed class IxdezoLicenseData {
+    [DataMember] public int Version { get; set; } [DataMember] public string Product { get; set; } [DataMember] public string Id { get; set; } [DataMember] public string Machine { get; set; }
+    [DataMember] public string Customer { get; set; } [DataMember] public long Issued { get; set; } [DataMember] public long Expires { get; set; }
+}
