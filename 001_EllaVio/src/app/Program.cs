@@ -15,7 +15,8 @@ public partial class StreamApp : Window
     {
         if (stopping) return;
         var active = detectedTables.Select(t => t.Handle).ToHashSet();
-        foreach (var gone in tableBadges.Keys.Where(h => !active.Contains(h)).ToArray()) { tableBadges[gone].Window.Close(); tableBadges.Remove(gone); }
+        var sweep = new BadgeSweep { active = active, owner = this };
+        foreach (var gone in tableBadges.Keys.Where(sweep.IsStale).ToArray()) { tableBadges[gone].Window.Close(); tableBadges.Remove(gone); }
         foreach (var table in detectedTables!)
         {
             var h = table.Handle;
@@ -26,22 +27,23 @@ public partial class StreamApp : Window
                 badge.Window.AllowsTransparency = false;
                 badge.Window.Background = B("#171923");
                 tableBadges[h] = badge;
+                var commands = new BadgeCommands { handle = h, captured = badge, sweep = sweep };
                 var tray = new Grid();
                 tray.ColumnDefinitions.Add(new() { Width = new(18) }); tray.ColumnDefinitions.Add(new() { Width = new(74) });
                 tray.ColumnDefinitions.Add(new()); tray.ColumnDefinitions.Add(new() { Width = new(86) }); tray.ColumnDefinitions.Add(new() { Width = new(76) });
                 var grip = new TextBlock { Text = "⋮", Foreground = B("#B59CDD"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Cursor = System.Windows.Input.Cursors.SizeAll, ToolTip = "Arrastrá para mover la botonera" };
                 tray.Children.Add(grip);
-                var shot = TableButton("Captura", () => SaveTableScreenshot(h)); shot.ToolTip = "Guardar captura de esta mesa"; Grid.SetColumn(shot, 1); tray.Children.Add(shot);
-                var show = TableButton("Mostrar Mesa", () => QueueTableShow(badge)); show.Margin = new(4, 0, 0, 0); Grid.SetColumn(show, 2); tray.Children.Add(show);
+                var shot = TableButton("Captura", commands.CaptureTable); shot.ToolTip = "Guardar captura de esta mesa"; Grid.SetColumn(shot, 1); tray.Children.Add(shot);
+                var show = TableButton("Mostrar Mesa", commands.ShowTable); show.Margin = new(4, 0, 0, 0); Grid.SetColumn(show, 2); tray.Children.Add(show);
                 badge.ObsButton = show;
-                var hand = TableButton(HandLabel, () => RegisterHand()); hand.IsEnabled = !handPending; hand.ToolTip = HandDurationSummary;
+                var hand = TableButton(HandLabel, commands.SaveTableHand); hand.IsEnabled = !handPending; hand.ToolTip = HandDurationSummary;
                 Grid.SetColumn(hand, 3); tray.Children.Add(hand);
                 badge.HandButton = hand;
-                var solo = TableButton("Solo mesa", () => _ = ShowOnlyTable(badge.Table)); solo.ToolTip = "Mostrar solo esta mesa y ocultar las miniaturas; conserva su acomodo"; Grid.SetColumn(solo, 4); tray.Children.Add(solo);
+                var solo = TableButton("Solo mesa", commands.ShowTableOnly); solo.ToolTip = "Mostrar solo esta mesa y ocultar las miniaturas; conserva su acomodo"; Grid.SetColumn(solo, 4); tray.Children.Add(solo);
                 badge.SoloButton = solo;
                 badge.Window.Content = new Border { Background = B("#171923"), CornerRadius = new(9), BorderBrush = B("#544268"), BorderThickness = new(1), Padding = new(3), Child = tray };
                 AttachOverlay(badge.Window, h, false);
-                grip.MouseLeftButtonDown += (_, e) => { badge.Dragging = true; e.Handled = true; badge.Window.CaptureMouse(); };
+                grip.MouseLeftButtonDown += commands.OnDrag;
             }
             badge.Table = table;
             if (badge.HandButton is not null)
@@ -228,9 +230,10 @@ public partial class StreamApp : Window
     {
         BeginWorkspacePage("Mesas del stream", "Mesas del stream",
             "Mostrá una sola mesa o recuperá el mosaico. Tu cámara y overlays conservan sus posiciones.");
+        var live = new LiveTableCommands { owner = this };
         var modes = new WrapPanel();
-        modes.Children.Add(Btn("Una sola mesa", async () => { if (QueueObsTask(() => FocusActive ? ShowSavedMosaic() : ShowFocus())) await obs!.WhenIdle(); }));
-        modes.Children.Add(Btn("Principal y miniaturas", async () => { if (QueueObsTask(() => FocusActive ? RestoreLeaderboard() : OBS.ShowLeaderboard())) await obs!.WhenIdle(); }));
+        modes.Children.Add(Btn("Una sola mesa", live.ShowMain));
+        modes.Children.Add(Btn("Principal y miniaturas", live.OpenMosaic));
         modes.Children.Add(Btn("Elegir mesa individual", ObsPage));
         body.Children.Add(modes);
         body.Children.Add(T(obs?.Connected == true ?
@@ -240,6 +243,7 @@ public partial class StreamApp : Window
         var message = T("Actualizá la vista para ver la salida Programa de OBS. En Streamlabs comprobala en su ventana de transmisión.", 13);
         var stack = new StackPanel();
         stack.Children.Add(message); stack.Children.Add(preview);
+        live.preview = preview; live.message = message;
         async Task ReloadPreview()
         {
             message.Text = "Cargando la vista del stream…";
@@ -251,8 +255,8 @@ public partial class StreamApp : Window
         body.Children.Add(Card("Vista del stream", "La imagen real de tu programa; no es una grabación de sus controles.", stack));
 
         var captures = new WrapPanel();
-        captures.Children.Add(Btn("Capturar imagen", async () => { QueueCapture("Capturando momento…", async () => await SaveMoment("📷 Momento capturado", await CaptureCurrentImage(null))); await obs!.WhenIdle(); }));
-        captures.Children.Add(Btn("Guardar últimos " + settings.HandBeforeSeconds + " s", async () => await CaptureMoment()));
+        captures.Children.Add(Btn("Capturar imagen", live.CaptureLive));
+        captures.Children.Add(Btn("Guardar últimos " + settings.HandBeforeSeconds + " s", live.SaveHand));
         captures.Children.Add(Btn("Configurar videos", MomentsPage));
         body.Children.Add(captures);
     }

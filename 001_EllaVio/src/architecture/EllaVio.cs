@@ -101,7 +101,8 @@ public partial class StreamApp : Window
         var info = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
         DockPanel.SetDock(info, Dock.Top);
         root.Children.Add(info);
-        var copy = Btn("Copiar ruta para OBS", () => { Clipboard.SetText(BaseUrl() + "/stream-preview"); feedback.Text = StreamLanguage.T("Copiado."); });
+        var loop = new OverlayPreviewLoop { owner = this, signature = "", clock = Stopwatch.StartNew(), oldPhase = -2, dataKey = "" };
+        var copy = Btn("Copiar ruta para OBS", loop.CopyOverlayPath);
         DockPanel.SetDock(copy, Dock.Right);
         info.Children.Add(copy);
         info.Children.Add(new TextBlock { Text = "VISTA PREVIA · SESIÓN ACTUAL", FontSize = 12, Foreground = B("#BBA9CE"), VerticalAlignment = VerticalAlignment.Center });
@@ -118,53 +119,22 @@ public partial class StreamApp : Window
         settingsBar.Children.Add(gridTime);
         var notice = new TextBlock { FontSize = 11, Foreground = B("#AF9AC5"), MaxWidth = 220, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         settingsBar.Children.Add(notice);
-        var clock = Stopwatch.StartNew();
-        var signature = "";
-        var dataKey = "";
-        var oldPhase = -2;
-        int? forcedPhase = null;
         var host = new StackPanel();
         var scroll = new ScrollViewer { Content = host, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         root.Children.Add(scroll);
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-        alternate.Checked += (_, _) => { settings.OverlayAlternate = true; Save(); clock = Stopwatch.StartNew(); oldPhase = -2; dataKey = ""; forcedPhase = null; feedback.Text = StreamLanguage.T("Alternancia reanudada."); RenderPreview(); };
-        alternate.Unchecked += (_, _) => { settings.OverlayAlternate = false; Save(); feedback.Text = StreamLanguage.T("Vista fija: la alternancia se pausó."); };
-        settingsBar.Children.Add(Btn("Aplicar", () => {
-            try
-            {
-                settings.OverlaySummarySeconds = Convert.ToInt32(Math.Round(Convert.ToDouble(summaryTime.Text.Replace(",", ".")) * 1000));
-                settings.OverlayGridSeconds = Convert.ToInt32(Math.Round(Convert.ToDouble(gridTime.Text.Replace(",", ".")) * 1000));
-                Save(); signature = ""; oldPhase = -2; dataKey = ""; clock = Stopwatch.StartNew(); feedback.Text = StreamLanguage.T("Tiempos aplicados."); RenderPreview();
-            }
-            catch { feedback.Text = StreamLanguage.T("Tiempos inválidos. Usá números enteros."); }
-        }));
-        settingsBar.Children.Add(Btn("Editar mesa final", () => {
-            if (notice != null) notice.Text = StreamLanguage.T("Mover texturado, pulir mate · madera · oscurecer borde ⟆ alternancia para pausar y editar una escena fija.");
-            settings.OverlayAlternate = false; Save(); feedback.Text = StreamLanguage.T("Alternancia pausada para editar."); RenderPreview();
-        }));
-        settingsBar.Children.Add(Btn("Ver mesa final", () => {
-            if (notice != null) notice.Text = StreamLanguage.T("Mesa final: solo se muestra el tapete. Al reanudar alternancia vuelve a rotar.");
-            settings.OverlayAlternate = false; Save(); feedback.Text = StreamLanguage.T("Mostrando mesa final."); RenderPreview();
-        }));
-        settingsBar.Children.Add(Btn("Reanudar alternancia", () => {
-            if (notice != null) notice.Text = "";
-            settings.OverlayAlternate = true; Save(); clock = Stopwatch.StartNew(); oldPhase = -2; dataKey = ""; forcedPhase = null; RenderPreview(); feedback.Text = StreamLanguage.T("Alternando resumen, grilla y mesa final.");
-        }));
-        settingsBar.Children.Add(Btn("Actualizar vista en OBS", () => { signature = ""; RenderPreview(); }));
-        timer.Tick += (_, _) =>
-        {
-            if (oldPhase >= 0 && oldPhase < 2 && clock != null)
-            {
-                double elapsed = clock.Elapsed.TotalMilliseconds, total = Math.Max(1, PreviewPhaseTotal(oldPhase));
-                if (phaseArrow != null && elapsed <= total)
-                {
-                    double visual = oldPhase == 0 ? 1 - Math.Pow(1 - Math.Min(1, elapsed / 620), 3) : 0.5 * (1 - Math.Cos(Math.PI * Math.Min(1, elapsed / total)));
-                    ApplyPhaseArrowState(Math.Round(PreviewPhaseStart(oldPhase) + (PreviewPhaseStart(oldPhase + 1) - PreviewPhaseStart(oldPhase)) * visual));
-                }
-            }
-        };
-        w.Closed += (_, _) => timer?.Stop();
-        RenderPreview();
+        loop.host = host; loop.scroll = scroll; loop.summaryTime = summaryTime; loop.gridTime = gridTime; loop.notice = notice; loop.alternate = alternate; loop.timer = timer;
+        alternate.Click += loop.OnAlternateClick;
+        var apply = new Button { Content = "Aplicar" };
+        apply.Click += loop.OnApplyClick;
+        settingsBar.Children.Add(apply);
+        settingsBar.Children.Add(Btn("Editar mesa final", loop.OpenFinalTable));
+        settingsBar.Children.Add(Btn("Ver mesa final", loop.ShowFinalPhase));
+        settingsBar.Children.Add(Btn("Reanudar alternancia", loop.ResumeRotation));
+        settingsBar.Children.Add(Btn("Actualizar vista en OBS", loop.RefreshObs));
+        timer.Tick += loop.OnTick;
+        w.Closed += loop.OnClosed;
+        loop.Refresh();
         timer.Start();
         return w;
     }
