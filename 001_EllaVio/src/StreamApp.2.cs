@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 public partial class StreamApp : Window {
+    static bool PositiveInt(string text, int min, int max, out int value) => int.TryParse(text, out value) && value >= min && value <= max;
     UIElement HandDurationControls(bool allowObsApply = true) {
         var panel = new StackPanel();
 

@@ -74,6 +74,7 @@ public partial class StreamApp:Window{
  static readonly string[]BackgroundIds=["collage","art-deco","tropical","industrial","futurista","orbital","minimalista","clasico"];
  static readonly string[]BackgroundNames=["Collage de papel","Art déco esmeralda","Tropical","Industrial","Futurista Órbita","Orbital violeta","Minimalista grafito","Órbita clásico"];
  void PresentationLoaded(object a,RoutedEventArgs b)=>TranslateStreamPresentation();
+ Window Dialog(string title,double width,double height){var window=new Window{Owner=this,Title=title,Width=width,Height=height,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=B("#13101E"),Foreground=B("#ECE8F6"),FontFamily=FontFamily,FontSize=13,Resources=Resources};window.Loaded+=PresentationLoaded;return window;}
  void LanguageTimerTick(object a,EventArgs b){if(StreamLanguage.Code!="es")TranslateStreamPresentation();}
  void StopLanguageTimer(object a,EventArgs b)=>languageTimer.Stop();
  internal static int StateRank(string state)=>state switch{"Jugando"=>0,"Por abrir"=>1,"Cobré"=>2,_=>3};

@@ -124,3 +124,4 @@ public partial class StreamApp : Window {
     }
     static SolidColorBrush B(string s)=>(SolidColorBrush)new BrushConverter().ConvertFromString(s);
 }
+public static class BridgeCore{public static Point MapImportPoint(Point point,Point actualSize,Point imageSize)=>new(actualSize.X>0?point.X*imageSize.X/actualSize.X:point.X,actualSize.Y>0?point.Y*imageSize.Y/actualSize.Y:point.Y);}

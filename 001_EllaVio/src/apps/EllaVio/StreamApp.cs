@@ -10,6 +10,11 @@ using Microsoft.Win32;
 
 public partial class StreamApp : Window
 {
+    private void SelectCapturePage()
+    {
+        foreach (var entry in FilteredCaptures().Skip(capturePage * 20).Take(20)) captureSelected.Add(entry.Id);
+        RenderCaptures();
+    }
     private void RenderCaptures()
     {
         captureRows.Children.Clear();
