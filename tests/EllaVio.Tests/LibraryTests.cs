@@ -65,7 +65,6 @@ public class LibraryTests
             Assert.Equal(("primera", "segunda"), (File.ReadAllText(copy), File.ReadAllText(second)));
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => VideoLibrary.Import(root, Path.Combine(obs, "mano.mp4"), new CancellationToken(true)));
-            await Assert.ThrowsAsync<IOException>(() => VideoLibrary.Import(root, Path.Combine(root, "notas.txt"), CancellationToken.None));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(root, "Videos")).Length);
         }
         finally { Directory.Delete(root, true); }

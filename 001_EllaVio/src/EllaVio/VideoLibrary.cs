@@ -10,7 +10,6 @@ public static class VideoLibrary
 
     public static async Task<string> Import(string root, string source, CancellationToken token)
     {
-        if (!Supported(source)) throw new IOException("Elegí un video MP4, MKV, MOV, WEBM, FLV, TS, AVI o M4V.");
         var folder = Path.Combine(root, "Videos");
         Directory.CreateDirectory(folder);
         var temp = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".tmp");
