@@ -238,9 +238,9 @@ public static class ScheduleImport
             line = Regex.Replace(line, @"(?:\s+(?:▶|►|▷|×|✕|✖|🗑|⧉|x|\$))+$", "", RegexOptions.IgnoreCase).Trim();
             decimal amount = 0;
             // A single trailing buy-in marker (the template's last column) wins over any earlier $ in the name.
-            var trailing = Regex.Match(line, @"\s+(?:[$€£]\s*)?(?<n>\d+(?:[.,]\d{1,2})?)\s*$");
+            var trailing = Regex.Match(line, @"\s+(?:[$€£]\s*)?(?<n>\d+(?:[.,]\d{1,3})*)\s*$");
             if (trailing.Success && Money(trailing.Groups["n"].Value, out amount)) line = line[..trailing.Index].Trim();
-            else { var match = Regex.Match(line, @"[$€£]\s*(\d+(?:[.,]\d{1,2})?)"); if (match.Success) Money(match.Groups[1].Value, out amount); }
+            else { var match = Regex.Match(line, @"[$€£]\s*(\d+(?:[.,]\d{1,3})*)"); if (match.Success) Money(match.Groups[1].Value, out amount); }
             if (line.Length >= 3) result.Add(new() { Time = $"{int.Parse(marker.Groups["h"].Value):00}:{int.Parse(marker.Groups["m"].Value):00}", Name = line, BuyIn = amount });
         }
         return result;
