@@ -79,7 +79,7 @@ public partial class StreamApp : Window
             return false;
 
         var profiles = FocusSettings().Profiles
-            .Where(p => p.TargetScene == scene && (includeHidden || visible.Any(s => Owns(p, s))))
+            .Where(new MosaicSceneFilter { owner = this, visible = visible, scene = scene, includeHidden = includeHidden }.MatchesScene)
             .ToArray();
         if (profiles.Length != 1 || visible.Any(s => !Owns(profiles[0], s)))
             throw new IOException("Hay capturas de mosaico visibles que no coinciden con esta configuración. Prepará nuevamente antes de cambiar de mesa.");

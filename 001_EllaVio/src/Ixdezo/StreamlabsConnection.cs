@@ -98,13 +98,13 @@ public sealed class StreamlabsConnection : ObsConnection
             if (Str(node, "name") == "window")
             {
                 JsonElement list = default; if (node.TryGetProperty("options", out var options)) list = options; else if (node.TryGetProperty("metadata", out var metadata) && metadata.TryGetProperty("options", out var nested)) list = nested;
-                if (list.ValueKind == JsonValueKind.Array) foreach (var item in list.EnumerateArray()) if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("value", out var value) && value.ValueKind == JsonValueKind.String) { bool disabled = item.TryGetProperty("disabled", out var flag) && flag.ValueKind == JsonValueKind.True; found.Add(new { value = value.GetString(), description = Str(item, "description"), selectable = !disabled && value.GetString()!.Length > 0 }); }
+                if (list.ValueKind == JsonValueKind.Array) foreach (var item in list.EnumerateArray()) if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("value", out var value) && value.ValueKind == JsonValueKind.String) { bool disabled = item.TryGetProperty("disabled", out var flag) && flag.ValueKind == JsonValueKind.True; found.Add(new { itemValue = value.GetString(), itemName = Str(item, "description"), itemEnabled = !disabled && value.GetString()!.Length > 0 }); }
                 return;
             }
             foreach (var child in node.EnumerateObject()) Walk(child.Value, ref found);
         }
         Walk(properties, ref found);
-        return Json(new { options = found });
+        return Json(new { propertyItems = found });
     }
     public override async Task<JsonElement> Request(string type, object? data = null)
     {
@@ -294,7 +294,7 @@ public sealed class StreamlabsConnection : ObsConnection
             case "GetCurrentProgramScene":
             {
                 var scene = await ActiveScene();
-                return Json(new { sceneName = Str(scene, "name") });
+                return Json(new { currentProgramSceneName = Str(scene, "name") });
             }
             case "SetCurrentProgramScene":
             {
@@ -338,7 +338,7 @@ public sealed class StreamlabsConnection : ObsConnection
                 var position = transform.GetProperty("position");
                 return Json(new
                 {
-                    source = new
+                    sceneItemTransform = new
                     {
                         sourceWidth = Num(model, "width"),
                         sourceHeight = Num(model, "height"),
@@ -348,8 +348,8 @@ public sealed class StreamlabsConnection : ObsConnection
                         positionY = Num(position, "y"),
                         scaleX = Num(scale, "x", 1),
                         scaleY = Num(scale, "y", 1),
-                        boundsType = 5,
-                        boundsAlignment = "OBS_BOUNDS_NONE",
+                        boundsType = "OBS_BOUNDS_NONE",
+                        boundsAlignment = 5,
                         rotation = Num(transform, "rotation")
                     }
                 });
