@@ -93,7 +93,7 @@ public partial class StreamApp : Window
         var next = t.Status switch { "Por abrir" => new[] { "Jugando" }, "Jugando" => new[] { "Cobré", "Afuera", "Por abrir" }, _ => new[] { "Jugando" } };
         var state = Btn(StatusText(t), () => { });
         state.Background = B(StatusColor(t.Status)); state.Foreground = Brushes.White; state.Margin = new Thickness(0, 0, 8, 0); state.ToolTip = "Cambiar estado";
-        var menu = new ContextMenu();
+        var menu = new ContextMenu(); state.ContextMenu = menu;
         foreach (var status in next)
         {
             var item = new MenuItem { Header = status == "Jugando" && t.Status != "Por abrir" ? "Volver a Jugando" : status == "Por abrir" ? "Volver a Por abrir" : status };
