@@ -60,7 +60,7 @@ public partial class StreamApp : Window {
             if(selected==0){map.NameLeft=selected==0?min:0;map.NameRight=selected==0?max:0;}else if(selected==1){map.BuyLeft=selected==1?min:0;map.BuyRight=selected==1?max:0;}else{map.TimeLeft=min;map.TimeRight=max;}start=null;return;};
         void Decline(){result=null;dialog.Close();}
         var sb=Btn("Cargar formato",delegate{if(saved.SelectedItem==null)return;if(settings.ImportProfiles.TryGetValue(saved.SelectedItem+"",out var p)){if(!ValidImportColumns(p)){feedback.Text="El formato guardado está incompleto. Volvé a marcarlo en Guardar nuevo formato.";return;}map.NameLeft=p.NameLeft;map.NameRight=p.NameRight;map.BuyLeft=p.BuyLeft;map.BuyRight=p.BuyRight;map.TimeLeft=p.TimeLeft;map.TimeRight=p.TimeRight;}});
-        var nb=Btn("Guardar formato",delegate{string key=name.Text.Trim();if(key=="")return;settings.ImportProfiles[key]=map;Store.Save(settings);saved.ItemsSource=settings.ImportProfiles.Keys.OrderBy(x=>x).ToList();saved.SelectedItem=key;feedback.Text="Formato "+key+" guardado.";});
+        var nb=Btn("Guardar formato",delegate{string key=name.Text.Trim();if(key=="")return;settings.ImportProfiles[key]=map.Copy();Store.Save(settings);saved.ItemsSource=settings.ImportProfiles.Keys.OrderBy(x=>x).ToList();saved.SelectedItem=key;feedback.Text="Formato "+key+" guardado.";});
         existing.Children.Add(sb);
         existing.Children.Add(nb);
         var skip=Btn("Sin columna de hora",delegate{selected=2;map.TimeLeft=-1;map.TimeRight=0;RefreshHint();});actions.Children.Add(skip);
