@@ -46,6 +46,9 @@ public class TorneosTests
         Assert.Equal(("", "Mystery Bounty", 0m, "Sin hora en la imagen · Revisar buy-in: no se pudo leer"), chosen[3]);
         var withTime = ScheduleImport.ReadColumns(Screenshot(true), new ImportColumns { NameLeft = .18, NameRight = .6, BuyLeft = .78, BuyRight = .9, TimeLeft = 0, TimeRight = .12 });
         Assert.Equal(new[] { "18:30", "20:00", "21:15", "22:00" }, Store.Parse(withTime!).Select(t => t.Time));
+        // A name read better from the row words keeps winning on a row that also has a time.
+        var rowWords = JsonSerializer.SerializeToElement(new { width = 500, words = Screenshot(true).GetProperty("words").EnumerateArray().Select(w => w.GetProperty("Text").GetString() switch { "Sunday" => W("5und4y", 100, 40, 60), "Million" => W("M1ll10n", 165, 40, 60), _ => (object)w }), rowWords = new[] { W("Sunday", 100, 40, 60), W("Million", 165, 40, 60) } });
+        Assert.Equal(("20:00", "Sunday Million", 1050m, ""), Rows(Store.Parse(ScheduleImport.OcrText(rowWords)))[1]);
         // No price column: plain lines anchored on the times, read as pasted text.
         Assert.Equal(new[] { ("18:30", "Bounty Builder", 0m, ""), ("20:00", "Sunday Million", 0m, "") }, Rows(Store.Parse(ScheduleImport.OcrText(Screenshot(false)))).Take(2));
     }

@@ -146,6 +146,7 @@ public static class ScheduleImport
                         lineLeft.RemoveAll(w => Math.Abs(w.X - timeWord.X) < 12 && w.Text.Contains(':'));
                         name = Text(lineRight); backName = Text(lineLeft);
                         if (Score(backName) > Score(name) + 3) name = backName;
+                        if (Score(sideName) > Score(name) + 3) name = sideName;
                     }
                     if (mapping is not null)
                     {

@@ -50,14 +50,15 @@ public partial class StreamApp : Window {
         var view=new ScrollViewer{Content=canvas,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};root.Children.Add(view);
         var bands=new Rectangle[3];for(int i=0;i<3;i++){bands[i]=new Rectangle{Height=height,StrokeThickness=2,IsHitTestVisible=false,Fill=B(i==0?"#448F69DD":i==1?"#445CD8B0":"#44E2AF54"),Stroke=B(i==0?"#AE8AEC":i==1?"#5CD8B0":"#E2AF54")};canvas.Children.Add(bands[i]);}
         double? start=null;
-        void RefreshHint(){hint.Text=new[]{"Paso 1: arrastrá sobre la columna Nombre de la mesa.","Paso 2: ahora arrastrá sobre la columna Buy-in de la mesa.","Paso 3: arrastrá la columna Hora o usá el botón para omitirla."}[selected];return;}
+        void RefreshHint(){hint.Text=new[]{"Paso 1: arrastrá sobre la columna Nombre de la mesa.","Paso 2: ahora arrastrá sobre la columna Buy-in de la mesa.","Paso 3: arrastrá la columna Hora o usá el botón para omitirla."}[selected];foreach(var b in buttons)b.ClearValue(Control.BackgroundProperty);buttons[selected].Background=B("#8054E6");return;}
+        foreach(var b in buttons)b.Click+=(_,_)=>RefreshHint();
         Point LocalPosition(MouseEventArgs e)=>BridgeCore.MapImportPoint(e.GetPosition(canvas),new Point(canvas.ActualWidth,canvas.ActualHeight),new Point(width,height));
         void Show(double left,double right){double min=Math.Min(left,right),max=Math.Max(left,right);bands[selected].Width=Math.Max(2,(max-min)*width);Canvas.SetLeft(bands[selected],min*width);}
         canvas.MouseLeftButtonDown+=(_,e)=>{start=Math.Max(0,Math.Min(1,LocalPosition(e).X/width));canvas.CaptureMouse();Show(start.Value,start.Value);};
         canvas.MouseMove+=(_,e)=>{if(start!=null)Show(start.Value,Math.Max(0,Math.Min(1,LocalPosition(e).X/width)));};
         canvas.MouseLeftButtonUp+=(_,e)=>{if(start==null)return;double end=Math.Max(0,Math.Min(1,LocalPosition(e).X/width));canvas.ReleaseMouseCapture();double min=Math.Min(start.Value,end),max=Math.Max(start.Value,end);
             if(selected<2&&max-min<.015){feedback.Text="Marcá un rango un poco más amplio y seleccionáte en la imagen.";start=null;return;}
-            if(selected==0){map.NameLeft=selected==0?min:0;map.NameRight=selected==0?max:0;}else if(selected==1){map.BuyLeft=selected==1?min:0;map.BuyRight=selected==1?max:0;}else{map.TimeLeft=min;map.TimeRight=max;}start=null;return;};
+            if(selected==0){map.NameLeft=selected==0?min:0;map.NameRight=selected==0?max:0;}else if(selected==1){map.BuyLeft=selected==1?min:0;map.BuyRight=selected==1?max:0;}else{map.TimeLeft=min;map.TimeRight=max;}start=null;if(selected<2)selected++;RefreshHint();return;};
         void Decline(){result=null;dialog.Close();}
         var sb=Btn("Cargar formato",delegate{if(saved.SelectedItem==null)return;if(settings.ImportProfiles.TryGetValue(saved.SelectedItem+"",out var p)){if(!ValidImportColumns(p)){feedback.Text="El formato guardado está incompleto. Volvé a marcarlo en Guardar nuevo formato.";return;}map.NameLeft=p.NameLeft;map.NameRight=p.NameRight;map.BuyLeft=p.BuyLeft;map.BuyRight=p.BuyRight;map.TimeLeft=p.TimeLeft;map.TimeRight=p.TimeRight;}});
         var nb=Btn("Guardar formato",delegate{string key=name.Text.Trim();if(key=="")return;settings.ImportProfiles[key]=map.Copy();Store.Save(settings);saved.ItemsSource=settings.ImportProfiles.Keys.OrderBy(x=>x).ToList();saved.SelectedItem=key;feedback.Text="Formato "+key+" guardado.";});
