@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the installer (002_installer, which publishes Órbita Stream and embeds it as its payload)
+# Builds the installer (EllaVioSetup, which publishes Órbita Stream and embeds it as its payload)
 # and runs its own --validate-payload under Mono with a virtual X display.
 # Called by .ci/run after the tests; run from the repository root.
 set -euo pipefail
@@ -13,10 +13,10 @@ if ! dpkg -s "${packages[@]}" >/dev/null 2>&1; then
   apt-get install -y -qq "${packages[@]}" >/dev/null
 fi
 
-dotnet build 002_installer/EllaVioSetup.csproj -c Release -nologo -v:minimal
-exe=002_installer/bin/Release/net48/EllaVioSetup.exe
-report=002_installer/bin/Release/net48/stream-installer-validation.txt
-payload=002_installer/obj/payload/EllaVioSetup.payload.zip
+dotnet build EllaVioSetup/EllaVioSetup.csproj -c Release -nologo -v:minimal
+exe=EllaVioSetup/bin/Release/net48/EllaVioSetup.exe
+report=EllaVioSetup/bin/Release/net48/stream-installer-validation.txt
+payload=EllaVioSetup/obj/payload/EllaVioSetup.payload.zip
 rm -f "$report"
 xvfb-run -a mono "$exe" --validate-payload
 cat "$report"; echo
