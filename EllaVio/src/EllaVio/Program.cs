@@ -1,130 +1,58 @@
 using System;
-using System.Buffers;
-using System.Buffers.Text;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.IO;
-using System.Net.Http;
+using System.IO.Compression;
+using System.Linq;
 using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Microsoft.VisualBasic;
 using Microsoft.Win32;
-using Color = System.Windows.Media.Color;
-using Clipboard = System.Windows.Clipboard;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using MessageBox = System.Windows.MessageBox;
-using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
-using UserControl = System.Windows.Controls.UserControl;
-using ComboBox = System.Windows.Controls.ComboBox;
-using TextBox = System.Windows.Controls.TextBox;
-using RichTextBox = System.Windows.Controls.RichTextBox;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-
-namespace EllaVio
-{
-  public class Tournament
-  {
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public DateTime Date { get; set; } = DateTime.Today;
-    public string Time { get; set; } = "13:00";
-    public string Name { get; set; } = "Nuevo torneo";
-    public int Entries { get; set; } = 1;
-    public string Status { get; set; } = "Por abrir";
-    public DateTime? StartedAt { get; set; }
-    public DateTime? FinishedAt { get; set; }
-    public decimal BuyIn { get; set; }
-    public decimal Cash { get; set; }
-    public int Place { get; set; }
-    public string SessionId { get; set; } = "";
-    [JsonIgnore] public string ImportWarning { get; set; } = "";
-  }
-
-  public class ImportColumns
-  {
-    public double NameLeft { get; set; }
-    public double NameRight { get; set; }
-    public double BuyLeft { get; set; }
-    public double BuyRight { get; set; }
-    public double TimeLeft { get; set; } = -1;
-    public double TimeRight { get; set; } = -1;
-    public ImportColumns Copy() => (ImportColumns)MemberwiseClone();
-  }
-
-  public class FinalTablePrize
-  {
-    public int Place { get; set; }
-    public decimal Prize { get; set; }
-    public string Bounty { get; set; } = "";
-  }
-
-  public class Settings
-  {
-    public string Provider { get; set; } = "OBS Studio";
-    public string Language { get; set; } = "es";
-    public GuidedSetupProgress GuidedSetup { get; set; } = new();
-    public int Port { get; set; } = 4455;
-    public string Source { get; set; } = "";
-    public bool Remember { get; set; }
-    public string Secret { get; set; } = "";
-    public List<Tournament> Tournaments { get; set; } = new();
-    public int OverlaySummarySeconds { get; set; } = 10;
-    public int OverlayGridSeconds { get; set; } = 10;
-    public Dictionary<string, ImportColumns> ImportProfiles { get; set; } = new();
-    public string CurrentSessionId { get; set; } = Guid.NewGuid().ToString("N");
-    public DateTime SessionStarted { get; set; } = DateTime.Now;
-    public bool TableButtons { get; set; } = true;
-    public double TableBarOpacity { get; set; } = 75;
-    public int HandBeforeSeconds { get; set; } = 120;
-    public int HandReactionSeconds { get; set; } = 10;
-    public string FinalTableName { get; set; } = "";
-    public bool OverlayAlternate { get; set; }
-    public bool FinalTableEnabled { get; set; }
-    public int FinalTableRemaining { get; set; }
-    public string FinalTableSession { get; set; } = "";
-    public List<FinalTablePrize> FinalTablePrizes { get; set; } = new();
-  }
-
-  public static class Vault
-  {
-    [StructLayout(LayoutKind.Sequential)] private struct Blob { public int Length; public IntPtr Data; }
-    [DllImport("crypt32.dll", SetLastError=true, CharSet=CharSet.Unicode)] private static extern bool CryptProtectData(ref Blob input, string description, IntPtr entropy, IntPtr reserved, IntPtr prompt, uint flags, out Blob output);
-    [DllImport("crypt32.dll", SetLastError=true)] private static extern bool CryptUnprotectData(ref Blob input, IntPtr description, IntPtr entropy, IntPtr reserved, IntPtr prompt, uint flags, out Blob output);
-    [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr pointer);
-    private static byte[] Transform(byte[] bytes, bool encrypt)
-    {
-      var input = new Blob { Length = bytes.Length, Data = Marshal.AllocHGlobal(bytes.Length) };
-      var output = new Blob();
-      try
-      {
-        Marshal.Copy(bytes, 0, input.Data, bytes.Length);
-        if (!(encrypt ? CryptProtectData(ref input, "EllaVio OBS", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1u, out output) : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1u, out output))) throw new CryptographicException("Windows no pudo abrir la contraseña guardada.");
-        var result = new byte[output.Length];
-        Marshal.Copy(output.Data, result, 0, result.Length);
-        return result;
-      }
-      finally
-      {
-        Marshal.FreeHGlobal(input.Data);
-        if (output.Data != IntPtr.Zero) LocalFree(output.Data);
-      }
-    }
-    public static string Encrypt(string value) => Convert.ToBase64String(Transform(Encoding.UTF8.GetBytes(value), true));
-    public static string Decrypt(string value) => Encoding.UTF8.GetString(Transform(Convert.FromBase64String(value), false));
-  }
+namespace EllaVio;public static class ObsFixedArea{public static object Transform(JsonElement transform){double number(string name){return transform.TryGetProperty(name,out var value)&&value.ValueKind==JsonValueKind.Number&&value.TryGetDouble(out var n)?n:0;}bool scaled=transform.TryGetProperty("boundsType",out var bounds)&&bounds.ValueKind==JsonValueKind.String&&bounds.GetString()!="OBS_BOUNDS_NONE";double width=Math.Abs(number(scaled?"boundsWidth":"width")),height=Math.Abs(number(scaled?"boundsHeight":"height"));if(!double.IsFinite(width)||!double.IsFinite(height)||width<1||height<1||width>90000||height>90000)throw new IOException("La fuente todavía no tiene un tamaño válido. Elegí una ventana y ajustá su área en OBS primero.");return new{boundsType="OBS_BOUNDS_SCALE_INNER",boundsWidth=width,boundsHeight=height,boundsAlignment=0,scaleX=number("scaleX")<0?-1:1,scaleY=number("scaleY")<0?-1:1};}
+public static async Task Apply(ObsConnection connection,string source){if(connection is StreamlabsConnection hosted){await hosted.PrepareArea(source);return;}var scene=(await connection.Request("GetCurrentProgramScene")).GetProperty("currentProgramSceneName").GetString();var found=new List<(string Scene,int ItemId)>();
+async Task Walk(string name,bool group,HashSet<string> path,int depth){if(depth>16||!path.Add(name))return;foreach(var item in (await connection.Request(group?"GetGroupSceneItemList":"GetSceneItemList",new{sceneName=name})).GetProperty("sceneItems").EnumerateArray()){var sourceName=item.GetProperty("sourceName").GetString();if(sourceName==source)found.Add((name,item.GetProperty("sceneItemId").GetInt32()));else if(item.TryGetProperty("sceneItemEnabled",out var enabled)&&enabled.ValueKind==JsonValueKind.True){bool isGroup=item.TryGetProperty("isGroup",out var g)&&g.ValueKind==JsonValueKind.True;if(isGroup||item.TryGetProperty("sourceType",out var type)&&type.GetString()=="OBS_SOURCE_TYPE_SCENE")await Walk(sourceName,isGroup,new(path),depth+1);}}}
+await Walk(scene,false,new(StringComparer.Ordinal),0);if(found.Count!=1)throw new IOException(found.Count==0?"La fuente de mesas debe estar en la escena actual de OBS.":"La fuente aparece más de una vez en la escena. Usá una captura dedicada para mantener un área única.");var target=found[0];var original=await connection.Request("GetSceneItemTransform",new{sceneName=target.Scene,sceneItemId=target.ItemId});var transform=Transform(original.GetProperty("sceneItemTransform"));if((await connection.Request("GetCurrentProgramScene")).GetProperty("currentProgramSceneName").GetString()!=scene)throw new IOException("Cambiaste de escena mientras se preparaba la mesa. Volvé a intentar.");await connection.Request("SetSceneItemTransform",new{sceneName=target.Scene,sceneItemId=target.ItemId,sceneItemTransform=transform});}}
+public sealed class ObsMockSocket:WebSocket{public bool NullActivity;public bool BrowserMode;public int BrowserRefreshes;public bool Authenticated;private readonly Queue<byte[]> responses=new();private WebSocketState state=WebSocketState.Open;public string Window="old:Class:client.exe";public string PropertyWindow="new:Class:client.exe";public bool Active=true;public readonly List<string> Requests=new();public bool FixedArea;public double BoundsWidth;public double BoundsHeight;public int Method;public string BrowserFile="";
+public ObsMockSocket()=>Enqueue(new{op=0,d=new{rpcVersion=1,authentication=new{salt="salt",challenge="challenge"}}});void Enqueue(object value)=>responses.Enqueue(JsonSerializer.SerializeToUtf8Bytes(value));public override WebSocketCloseStatus? CloseStatus=>null;public override string CloseStatusDescription=>null;public override WebSocketState State=>state;public override string SubProtocol=>null;public override void Abort()=>state=WebSocketState.Aborted;public override void Dispose()=>state=WebSocketState.Closed;public override Task CloseAsync(WebSocketCloseStatus status,string desc,CancellationToken token){state=WebSocketState.Closed;return Task.CompletedTask;}public override Task CloseOutputAsync(WebSocketCloseStatus status,string desc,CancellationToken token)=>CloseAsync(status,desc,token);
+public override Task SendAsync(ArraySegment<byte> buffer,WebSocketMessageType type,bool end,CancellationToken token){using var doc=JsonDocument.Parse(buffer.AsMemory());var root=doc.RootElement;var data=root.GetProperty("d");if(root.GetProperty("op").GetInt32()==1){var auth=data.GetProperty("authentication").GetString();if(auth!=ObsConnection.Authentication("secret","salt","challenge"))throw new Exception("Authentication mismatch");Authenticated=true;Enqueue(new{op=2,d=new{negotiatedRpcVersion=1}});return Task.CompletedTask;}string request=data.GetProperty("requestType").GetString();Requests.Add(request);object payload=new{};bool ok=true;
+switch(request){case"GetCurrentProgramScene":payload=new{currentProgramSceneName="Principal"};break;
+case"GetSceneItemList":payload=new{sceneItems=new[]{new{sourceName="Other camera",sceneItemId=41,sceneItemEnabled=(bool?)true,isGroup=(bool?)null},new{sourceName="Disabled unknown",sceneItemId=40,sceneItemEnabled=(bool?)null,isGroup=(bool?)null},new{sourceName="Mesa",sceneItemId=42,sceneItemEnabled=(bool?)true,isGroup=(bool?)null}}};break;
+case"GetSceneItemTransform":payload=new{sceneItemTransform=new{boundsType=FixedArea?"OBS_BOUNDS_SCALE_INNER":"OBS_BOUNDS_NONE",boundsWidth=BoundsWidth,boundsHeight=BoundsHeight,positionX=Window.StartsWith("old")?800:1200,positionY=Window.StartsWith("old")?560:900,scaleX=1,scaleY=1,cropLeft=100,cropTop=80}};break;
+case"SetSceneItemTransform":var setData=data.GetProperty("requestData");if(setData.GetProperty("sceneName").GetString()!="Principal"||setData.GetProperty("sceneItemId").GetInt32()!=42)throw new Exception("Wrong item");var transform=setData.GetProperty("sceneItemTransform");if(transform.GetProperty("boundsType").GetString()!="OBS_BOUNDS_SCALE_INNER"||transform.TryGetProperty("positionX",out _)||transform.TryGetProperty("positionY",out _)||transform.TryGetProperty("cropLeft",out _))throw new Exception("Unsafe transform");BoundsWidth=transform.GetProperty("boundsWidth").GetDouble();BoundsHeight=transform.GetProperty("boundsHeight").GetDouble();FixedArea=true;break;
+case"GetInputList":if(BrowserMode){payload=new{inputs=new[]{new{inputName="Grilla",inputKind="browser_source"},new{inputName="Other browser",inputKind="browser_source"}}};break;}payload=new{inputs=new[]{new{inputName="Mesa",inputKind="window_capture"}}};break;
+case"GetInputSettings":if(BrowserMode){payload=new{inputKind="browser_source",inputSettings=new{is_local_file=true,local_file=data.GetProperty("requestData").GetProperty("inputName").GetString()=="Grilla"?BrowserFile:Path.Combine(Store.Root,"unrelated.html")}};break;}payload=new{inputKind="window_capture",inputSettings=new{window=Window}};break;
+case"GetInputPropertiesListPropertyItems":payload=new{propertyItems=new object[]{new{itemName="",itemEnabled=(bool?)null,itemValue="Empty"},new{itemName=PropertyWindow,itemEnabled=true,itemValue="Fixture"}}};break;
+case"GetSourceActive":payload=new{videoActive=NullActivity?(bool?)null:Active,videoShowing=Active};break;
+case"PressInputPropertiesButton":if(!BrowserMode||data.GetProperty("requestData").GetProperty("inputName").GetString()!="Grilla"||data.GetProperty("requestData").GetProperty("propertyName").GetString()!="refreshnocache")throw new Exception("Unsafe browser refresh");BrowserRefreshes++;break;
+case"SetInputSettings":if(BrowserMode){var browser=data.GetProperty("requestData");if(browser.GetProperty("inputName").GetString()!="Grilla"||!browser.GetProperty("overlay").GetBoolean())throw new Exception("Unsafe browser update");BrowserFile=browser.GetProperty("inputSettings").GetProperty("local_file").GetString();break;}var set=data.GetProperty("requestData");if(set.GetProperty("inputName").GetString()!="Mesa"||!set.GetProperty("overlay").GetBoolean()||set.GetProperty("inputSettings").GetProperty("priority").GetInt32()!=0)throw new Exception("Unsafe source update");if(set.GetProperty("inputSettings").TryGetProperty("method",out var method))Method=method.GetInt32();Window=set.GetProperty("inputSettings").GetProperty("window").GetString();break;
+default:ok=false;break;}Enqueue(new{op=7,d=new{requestId=data.GetProperty("requestId").GetString(),requestStatus=new{result=ok,code=ok?100:600,comment="Rejected fixture"},responseData=payload}});return Task.CompletedTask;}
+public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> buffer,CancellationToken token){if(responses.Count==0)throw new Exception("No fixture response");var response=responses.Dequeue();if(response.Length>buffer.Count)throw new Exception("Fixture frame too large");Array.Copy(response,0,buffer.Array!,buffer.Offset,response.Length);return Task.FromResult(new WebSocketReceiveResult(response.Length,WebSocketMessageType.Text,true));}}
+public static class OverlayCycle{public static int Seconds(int value)=>Math.Clamp(value,1,600);
+public static int Phase(Settings settings,double elapsed)=>settings.OverlayAlternate?(int)(Math.Max(0,elapsed)%(Seconds(settings.OverlaySummarySeconds)+Seconds(settings.OverlayGridSeconds)+(settings.FinalTableEnabled&&settings.FinalTableSession==settings.CurrentSessionId&&settings.FinalTablePrizes.Count>0?10:0))<Seconds(settings.OverlaySummarySeconds)?0:Math.Max(0,elapsed)%(Seconds(settings.OverlaySummarySeconds)+Seconds(settings.OverlayGridSeconds)+(settings.FinalTableEnabled&&settings.FinalTableSession==settings.CurrentSessionId&&settings.FinalTablePrizes.Count>0?10:0))<Seconds(settings.OverlaySummarySeconds)+Seconds(settings.OverlayGridSeconds)?1:2):-1;
+public static double GridProgress(Settings settings,double elapsed)
+{int summary=Seconds(settings.OverlaySummarySeconds),grid=Seconds(settings.OverlayGridSeconds);double position=Math.Max(0,elapsed)%(summary+grid+(settings.FinalTableEnabled&&settings.FinalTableSession==settings.CurrentSessionId&&settings.FinalTablePrizes.Count>0?10:0))-summary;if(position<0)return 0;double hold=Math.Min(1,grid*.15);return Math.Clamp((position-hold)/Math.Max(.1,grid-2*hold),0,1);}}
+public static class Program{[STAThread]public static void Main(string[] args){if(args.Length!=0){StreamMessageBox.Show("Esta versión de Órbita Stream no admite comandos de diagnóstico.","Órbita Stream");return;}
+StreamLanguage.LoadPreference();var app=new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};if(!StreamLicenseGate.Ensure()){app.Shutdown();return;}var window=new StreamApp();app.MainWindow=window;app.ShutdownMode=ShutdownMode.OnMainWindowClose;app.Run(window);}
 }
+public sealed class SessionSummary{public int Tournaments{get;set;}public int Finished{get;set;}public int Paid{get;set;}public decimal Invested{get;set;}public decimal Cash{get;set;}public decimal BestCash{get;set;}public decimal FinishedInvested{get;set;}public decimal Net=>Cash-FinishedInvested;public decimal? Roi=>FinishedInvested>0?Net/FinishedInvested*100:null;public decimal? Itm=>Finished>0?(decimal)Paid/Finished*100:null;public bool Partial{get;set;}public List<decimal> Curve{get;set;}=new(){0};
+public static SessionSummary Calculate(Settings settings){var all=settings.Tournaments.Where(t=>t.SessionId==settings.CurrentSessionId&&t.Status!="Por abrir").ToList();var done=all.Where(t=>t.Status=="Cobré"||t.Status=="Afuera").ToList();var result=new SessionSummary{Tournaments=all.Count,Finished=done.Count,Paid=done.Count(t=>t.Cash>0),Invested=all.Sum(t=>t.BuyIn*t.Entries),FinishedInvested=done.Sum(t=>t.BuyIn*t.Entries),Cash=done.Sum(t=>t.Cash),BestCash=done.Select(t=>t.Cash).DefaultIfEmpty(0).Max(),Partial=all.Any(t=>t.Status=="Jugando")};var sequence=new List<(DateTime At,decimal Value)>();for(int i=0;i<done.Count;i++)sequence.Add((done[i].FinishedAt??settings.SessionStarted.AddSeconds(i+1),done[i].Cash-done[i].BuyIn*done[i].Entries));decimal total=0;foreach(var item in sequence.OrderBy(e=>e.At)){total+=item.Value;result.Curve.Add(total);}return result;}}
+public sealed class ShortcutBinding{public uint Modifiers{get;set;}=3;public uint Key{get;set;}=0;public ShortcutBinding Copy()=>new(){Modifiers=Modifiers,Key=Key};}
+public static class ShortcutRules{public static Dictionary<int,ShortcutBinding> Defaults()=>new(){[1]=new(){Key=0x4f},[2]=new(){Key=0x5a},[3]=new(){Key=0x50},[4]=new(){Key=0x48},[5]=new(){Key=0x21},[6]=new(){Key=0x22},[7]=new(){Key=0x43},[8]=new(){Key=0x54},[9]=new(){Key=0x4d}};public static Dictionary<int,ShortcutBinding> Normalize(Dictionary<int,ShortcutBinding> values){var result=Defaults();if(values!=null)foreach(var pair in values){if(!result.ContainsKey(pair.Key)||pair.Value==null)throw new IOException("Acción de atajo inválida.");result[pair.Key]=pair.Value.Copy();}return result;}
+public static void Validate(Dictionary<int,ShortcutBinding> values){var seen=new HashSet<string>();foreach(var binding in values.Values){if(binding.Key==0)continue;if(binding.Key>254||(binding.Modifiers&~0xFu)!=0||(binding.Modifiers&0xBu)==0||new[]{0x10u,0x11u,0x12u,0x5Bu,0x5Cu}.Contains(binding.Key))throw new IOException("Usá Ctrl, Alt o Windows junto con una tecla.");if(!seen.Add(binding.Modifiers+":"+binding.Key))throw new IOException("Dos acciones tienen la misma combinación. Elegí atajos diferentes.");}}}
+public sealed class SoundClip{public string Id{get;set;}=Guid.NewGuid().ToString("N");public string Name{get;set;}="Sonido";public string File{get;set;}="";public string Source{get;set;}="";public string Hash{get;set;}="";public string Color{get;set;}="#8056DD";public double Volume{get;set;}=1;public ShortcutBinding Shortcut{get;set;}=new(){Key=0};}
+public sealed class SoundBook{public int Version{get;set;}=1;public List<string> SeenSeeds{get;set;}=new();public double Master{get;set;}=.5;public bool Overlap { get; set; } public List<SoundClip> Clips{get;set;}=new();}
