@@ -10,8 +10,7 @@ class Program
 
     static Stream Payload()
     {
-        var resource = typeof(Program).Assembly.GetManifestResourceStream("EllaVioSetup.payload.zip");
-        return resource!;
+        return typeof(Program).Assembly.GetManifestResourceStream("EllaVioSetup.payload.zip")!;
     }
 
     [STAThread]
@@ -35,7 +34,7 @@ class Program
             BackColor = System.Drawing.Color.FromArgb(20,17,32), ForeColor = System.Drawing.Color.White,
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath),
             Font = new System.Drawing.Font("Segoe UI", 11), MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog };
-        form.Controls.Add(new Label { Text = "Órbita Stream", Font = new(    "Segoe UI", 23, System.Drawing.FontStyle.Bold), Bounds = new(24, 20, 500, 50) });
+        form.Controls.Add(new Label { Text = "Órbita Stream", Font = new("Segoe UI", 23, System.Drawing.FontStyle.Bold), Bounds = new(24, 20, 500, 50) });
         form.Controls.Add(new Label { Text = "Prueba gratuita de 72 horas. Después requiere licencia de Stream.\nSe instala por separado y conserva tus datos de Stream.", Bounds = new(24, 85, 500, 65) });
         var button = new Button { Text = "Instalar Órbita Stream", Bounds = new(24, 165, 300, 48) };
         button.Click += (_, _) =>
