@@ -20,13 +20,10 @@ using Button=System.Windows.Controls.Button;
 using TextBox=System.Windows.Controls.TextBox;
 using Panel=System.Windows.Controls.Panel;
 using Orientation=System.Windows.Controls.Orientation;
-using C=System.Windows.Media.Color;
 using Size=System.Windows.Size;
 using MouseButtonEventArgs=System.Windows.Input.MouseButtonEventArgs;
 using ProcessStartInfo=System.Diagnostics.ProcessStartInfo;
 using Rectangle=System.Windows.Shapes.Rectangle;
-using QueueButton=System.Windows.Controls.Button;
-using SoloButton=System.Windows.Controls.Button;
 using System.Collections;
 using System.Text.RegularExpressions;
 
@@ -84,7 +81,7 @@ public partial class StreamApp:Window{
  static readonly ConditionalWeakTable<DependencyObject,Dictionary<string,PresentedText>>languageRecords=new();
  sealed class PresentedText{public string Original="";public string Shown="";}
  sealed class TableBadge{
-  public Window Window;public StreamWindow Table;public SoloButton ObsButton,HandButton,SoloButton;
+  public Window Window;public StreamWindow Table;public Button ObsButton,HandButton,SoloButton;
   public bool Dragging;public double?OffsetX,OffsetY;public string ShowError="";
  }
  internal static IEnumerable<FrameworkElement>Descendants(DependencyObject parent){
