@@ -40,7 +40,7 @@ public static class ScheduleImport
     }
 
     // Number of distinct rows a group of tokens spans.
-    private static int Count(List<Token> group)
+    private static int RowCount(List<Token> group)
     {
         var centers = new List<double>();
         foreach (var w in group)
@@ -50,7 +50,7 @@ public static class ScheduleImport
         return centers.Count;
     }
 
-    private static string Text(List<Token> words) => CleanName(string.Join(" ", words.OrderBy(w => w.X).Select(w => w.Text)));
+    private static string NameText(List<Token> words) => CleanName(string.Join(" ", words.OrderBy(w => w.X).Select(w => w.Text)));
 
     private record Token(string Text, double X, double Y, double Width, double Height)
     {
@@ -77,10 +77,10 @@ public static class ScheduleImport
             var existing = groups.FirstOrDefault(g => Math.Abs(g.Average(x => x.MidX) - w.MidX) < 22);
             if (existing is null) groups.Add([w]); else existing.Add(w);
         }
-        int max = groups.Select(Count).DefaultIfEmpty(0).Max();
+        int max = groups.Select(RowCount).DefaultIfEmpty(0).Max();
         if (max < 2 && mapping is null) return null;
-        var candidates = groups.Where(g => Count(g) >= Math.Max(2, max * .75)).ToList();
-        var recognizedPrices = candidates.Where(g => Count(g.Where(w => Regex.IsMatch(w.Text, "^(?:T?\\$|[€£¥￥₮])")).ToList()) >= Count(g) * .5).ToList();
+        var candidates = groups.Where(g => RowCount(g) >= Math.Max(2, max * .75)).ToList();
+        var recognizedPrices = candidates.Where(g => RowCount(g.Where(w => Regex.IsMatch(w.Text, "^(?:T?\\$|[€£¥￥₮])")).ToList()) >= RowCount(g) * .5).ToList();
         var priceGroup = (recognizedPrices.Count > 0 ? recognizedPrices : candidates).OrderBy(g => g.Average(w => w.MidX)).FirstOrDefault() ?? [new Token("", extent * .75, 0, 1, 1)];
         double priceX = priceGroup.Average(w => w.MidX);
         double left = priceGroup.Min(w => w.X) - 8, right = priceGroup.Max(w => w.X + w.Width) + 8;
@@ -97,8 +97,8 @@ public static class ScheduleImport
         }
         var times = original.Where(w => w.X < left && Regex.IsMatch(w.Text, "^(?:[01]?\\d|2[0-3]):[0-5]\\d$")).OrderBy(w => w.Center).ToList();
         // A time column is ordered like the schedule, increasing towards midnight and never wrapping.
-        bool x2TimesRisk = times.Count >= 2 && times.All(w => int.Parse(w.Text.Split(':')[0]) >= 6) && times.Zip(times.Skip(1), (a, b) => TimeSpan.Parse(a.Text) <= TimeSpan.Parse(b.Text)).All(v => v);
-        var auxiliaryColumns = groups.Where(g => Count(g) >= Math.Max(3, max * .75) && g.Average(w => w.MidX) < left && g.All(w => Regex.IsMatch(w.Text, "^\\d+(?:[.,]\\d+)?$")) && g.Count(w => w.X - original.Where(t => Math.Abs(t.Center - w.Center) < 6 && t.X + t.Width < w.X).Select(t => t.X + t.Width).DefaultIfEmpty(w.X).Max() > 24) >= g.Count * .7).Select(g => g.Average(w => w.MidX)).ToList();
+        bool timesOrdered = times.Count >= 2 && times.All(w => int.Parse(w.Text.Split(':')[0]) >= 6) && times.Zip(times.Skip(1), (a, b) => TimeSpan.Parse(a.Text) <= TimeSpan.Parse(b.Text)).All(v => v);
+        var auxiliaryColumns = groups.Where(g => RowCount(g) >= Math.Max(3, max * .75) && g.Average(w => w.MidX) < left && g.All(w => Regex.IsMatch(w.Text, "^\\d+(?:[.,]\\d+)?$")) && g.Count(w => w.X - original.Where(t => Math.Abs(t.Center - w.Center) < 6 && t.X + t.Width < w.X).Select(t => t.X + t.Width).DefaultIfEmpty(w.X).Max() > 24) >= g.Count * .7).Select(g => g.Average(w => w.MidX)).ToList();
         bool InName(Token token) => token.MidX >= nameLeft && token.X + token.Width <= nameRight && !auxiliaryColumns.Any(x => Math.Abs(token.MidX - x) < 22);
         var rowTokens = original.OrderBy(w => w.Center).ToList();
         var rows = new List<List<Token>>();
@@ -112,25 +112,25 @@ public static class ScheduleImport
         foreach (var line in rows)
         {
             double y = line.Average(w => w.Center), height = line.Select(w => w.Height).OrderBy(h => h).ElementAt(line.Count / 2);
-            var firstRow = enhancedRows.Where(w => Math.Abs(w.Center - y) <= Math.Max(5, height * .55)).ToList();
+            var rowWordsLine = enhancedRows.Where(w => Math.Abs(w.Center - y) <= Math.Max(5, height * .55)).ToList();
             var enhancedRow = enhanced.Where(w => Math.Abs(w.Center - y) <= Math.Max(5, height * .55)).ToList();
-            var all = line.Concat(enhancedRow).Concat(firstRow);
+            var all = line.Concat(enhancedRow).Concat(rowWordsLine);
             var priceWord = all.Where(w => w.MidX >= left && w.MidX <= right && PriceToken.IsMatch(w.Text)).ToList()
                 .GroupBy(w => ColumnMoney(w.Text, out var a) ? a : -1m)
                 .OrderByDescending(g => g.Count())
                 .FirstOrDefault()?
                 .OrderBy(w => Math.Abs(w.MidX - priceX))
                 .FirstOrDefault();
-            var lineRight = line.Where(InName).ToList();
-            var lineLeft = enhancedRow.Where(InName).ToList();
-            string name = Text(lineRight), backName = Text(lineLeft), sideName = Text(firstRow.Where(InName).ToList());
-            bool usedBackSide = false;
-            if (Score(backName) > Score(name) + 3)
+            var nameWords = line.Where(InName).ToList();
+            var enhancedNameWords = enhancedRow.Where(InName).ToList();
+            string name = NameText(nameWords), enhancedName = NameText(enhancedNameWords), rowWordsName = NameText(rowWordsLine.Where(InName).ToList());
+            bool usedEnhancedName = false;
+            if (Score(enhancedName) > Score(name) + 3)
             {
-                name = backName;
-                usedBackSide = true;
+                name = enhancedName;
+                usedEnhancedName = true;
             }
-            if (Score(sideName) > Score(name) + 3) name = sideName;
+            if (Score(rowWordsName) > Score(name) + 3) name = rowWordsName;
             // Accept real shortened names (>=3 letters), not just a pair of letters, and skip header lines.
             if (Score(name) >= 3 && !Regex.IsMatch(name, @"^(?:name|tournament name|nombre del torneo|nombre|torneo|tournament|evento|event|buy.?in|entrada|registro tard[ií]o|late registration)\s*$", RegexOptions.IgnoreCase))
             {
@@ -141,12 +141,12 @@ public static class ScheduleImport
                     var timeWord = times.FirstOrDefault(w => Math.Abs(w.Center - y) < Math.Max(6d, height * .6));
                     if (timeWord is not null)
                     {
-                        time = x2TimesRisk && mapping is null ? timeWord.Text : "";
-                        lineRight.RemoveAll(w => Regex.IsMatch(w.Text, @"^\d{1,2}:\d{2}(?::\d{2})?$"));
-                        lineLeft.RemoveAll(w => Math.Abs(w.X - timeWord.X) < 12 && w.Text.Contains(':'));
-                        name = Text(lineRight); backName = Text(lineLeft);
-                        if (Score(backName) > Score(name) + 3) name = backName;
-                        if (Score(sideName) > Score(name) + 3) name = sideName;
+                        time = timesOrdered && mapping is null ? timeWord.Text : "";
+                        nameWords.RemoveAll(w => Regex.IsMatch(w.Text, @"^\d{1,2}:\d{2}(?::\d{2})?$"));
+                        enhancedNameWords.RemoveAll(w => Math.Abs(w.X - timeWord.X) < 12 && w.Text.Contains(':'));
+                        name = NameText(nameWords); enhancedName = NameText(enhancedNameWords);
+                        if (Score(enhancedName) > Score(name) + 3) name = enhancedName;
+                        if (Score(rowWordsName) > Score(name) + 3) name = rowWordsName;
                     }
                     if (mapping is not null)
                     {
@@ -162,14 +162,13 @@ public static class ScheduleImport
                         isCashLine = Regex.IsMatch(name, @"^(?:flip\s*&?\s*go|sit\s*&?\s*go|cash games?|torneos|tournaments?)\b", RegexOptions.IgnoreCase);
                         if (priceWord != null || !isCashLine)
                         {
-                        decimal parsedAmount = 0;
-                        bool check = priceWord is not null && ColumnMoney(priceWord.Text, out parsedAmount);
-                        decimal amount = parsedAmount;
-                        if (mapping is null && !check && priceWord is null && line.All(w => w.X < left)) continue;
+                        decimal amount = 0;
+                        bool buyInRead = priceWord is not null && ColumnMoney(priceWord.Text, out amount);
+                        if (mapping is null && !buyInRead && priceWord is null && line.All(w => w.X < left)) continue;
                         var warning = time.Length == 0 ? "Sin hora en la imagen" : "";
-                        if (usedBackSide) warning += (warning.Length > 0 ? " · " : "") + $"Nombre recuperado con contraste: revisar";
-                        if (!check) warning += (warning.Length > 0 ? " · " : "") + "Revisar buy-in: no se pudo leer";
-                        lines.Add(time + "\t" + name.Replace('\t', ' ') + "\t" + (check ? amount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "") + "\t" + warning);
+                        if (usedEnhancedName) warning += (warning.Length > 0 ? " · " : "") + "Nombre recuperado con contraste: revisar";
+                        if (!buyInRead) warning += (warning.Length > 0 ? " · " : "") + "Revisar buy-in: no se pudo leer";
+                        lines.Add(time + "\t" + name.Replace('\t', ' ') + "\t" + (buyInRead ? amount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "") + "\t" + warning);
                     }
                 }
                 }
@@ -253,10 +252,10 @@ public static class ScheduleImport
         var columns = ReadColumns(json);
         if (columns is not null) return columns;
         if (json.ValueKind == JsonValueKind.Object) json = json.GetProperty("words");
-        return LegacyOcrText(json);
+        return PlainOcrText(json);
     }
 
-    private static string LegacyOcrText(JsonElement json)
+    private static string PlainOcrText(JsonElement json)
     {
         var words = json.EnumerateArray().Select(w => new Word((w.GetProperty("Text").GetString() ?? ""), w.GetProperty("X").GetDouble(), w.GetProperty("Y").GetDouble(), w.GetProperty("Height").GetDouble())).OrderBy(w => w.Center).ToList();
         if (words.Count == 0) return "";

@@ -6,19 +6,19 @@ using System.Windows.Controls;
 
 public partial class StreamApp : Window {
     internal static string FinalTableOcr(System.Text.Json.JsonElement document) {
-        var lines = new List<List<(string Text, double X, double Y)>>();
+        var passes = new List<List<(string Text, double X, double Y)>>();
         foreach (var key in new[] { "goldRows", "goldWords", "rowWords", "words", "enhancedWords" })
             if (document.TryGetProperty(key, out var rows))
-                lines.Add(rows.EnumerateArray().Select(w => (w.GetProperty("Text").GetString() ?? "",
+                passes.Add(rows.EnumerateArray().Select(w => (w.GetProperty("Text").GetString() ?? "",
                     w.GetProperty("X").GetDouble(),
                     w.GetProperty("Y").GetDouble() + w.GetProperty("Height").GetDouble() / 2)).ToList());
-        var moneyWords = lines.SelectMany(p => p).Where(w => w.Text.Contains("Recompensa", StringComparison.OrdinalIgnoreCase) || w.Text.StartsWith("$")).OrderBy(w => w.Y).ToList();
+        var moneyWords = passes.SelectMany(p => p).Where(w => w.Text.Contains("Recompensa", StringComparison.OrdinalIgnoreCase) || w.Text.StartsWith("$")).OrderBy(w => w.Y).ToList();
         var rowsY = new List<double>();
         foreach (var w in moneyWords) if (!rowsY.Any(c => Math.Abs(c - w.Y) < 9)) rowsY.Add(w.Y);
-        var peakMoney = new List<string>();
+        var prizeLines = new List<string>();
         foreach (var y in rowsY) {
             decimal? prize = null;
-            foreach (var pass in lines) {
+            foreach (var pass in passes) {
                 var words = pass.Where(w => Math.Abs(w.Y - y) < 9).OrderBy(w => w.X).ToList();
                 var at = words.FindIndex(w => w.Text.StartsWith("$") || w.Text == "SI");
                 if (at >= 0) {
@@ -29,13 +29,13 @@ public partial class StreamApp : Window {
                     if (ScheduleImport.Money(amountText, out var amount) && amount > 0) { prize = amount; break; }
                 }
             }
-            peakMoney.Add((peakMoney.Count + 1) + " " +
+            prizeLines.Add((prizeLines.Count + 1) + " " +
                 (prize?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) ?? "?") + (
-                    lines.SelectMany(p => p).Any(w => Math.Abs(w.Y - y) < 9
+                    passes.SelectMany(p => p).Any(w => Math.Abs(w.Y - y) < 9
                         && System.Text.RegularExpressions.Regex.IsMatch(w.Text, "Recompensa|Bounty", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         ? " + Recompensa" : ""));
         }
-        return string.Join("\n", peakMoney);
+        return string.Join("\n", prizeLines);
     }
     internal static List<FinalTablePrize> ParseFinalTable(string text) {
         var found = new List<FinalTablePrize>();

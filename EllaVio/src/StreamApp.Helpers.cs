@@ -20,21 +20,21 @@ public partial class StreamApp : Window
   {
     internal void ShowImportedRows()
     {
-      asb.importEditors.Clear(); preview.Children.Clear();
+      owner.importEditors.Clear(); preview.Children.Clear();
       foreach (var t in Store.Parse(input.Text))
       {
-        var f=asb.CreateRowFields(t); asb.importEditors.Add(f);
-        var box=new StackPanel(); box.Children.Add(asb.RowInputs(f,false));
+        var f=owner.CreateRowFields(t); owner.importEditors.Add(f);
+        var box=new StackPanel(); box.Children.Add(owner.RowInputs(f,false));
         if(t.ImportWarning.Length>0)box.Children.Add(new TextBlock{Text=t.ImportWarning,Foreground=B("#D3AF6F"),FontSize=11,Margin=new Thickness(0,6,0,0)});
         preview.Children.Add(new Border{Child=box,Padding=new Thickness(10),Background=B("#221C30"),CornerRadius=new CornerRadius(10),Margin=new Thickness(0,0,0,8)});
       }
-      count.Text=asb.importEditors.Count==0?"No se encontraron filas de torneos. Revisá el texto reconocido abajo.":$"{asb.importEditors.Count} torneos encontrados · Revisá nombre y buy-in. La hora puede quedar vacía.";
-      asb.importConfirm.Content=$"Agregar {asb.importEditors.Count} torneos";asb.importConfirm.IsEnabled=asb.importEditors.Count>0;
-      if(asb.importEditors.Count==0)advanced.IsExpanded=true;
+      count.Text=owner.importEditors.Count==0?"No se encontraron filas de torneos. Revisá el texto reconocido abajo.":$"{owner.importEditors.Count} torneos encontrados · Revisá nombre y buy-in. La hora puede quedar vacía.";
+      owner.importConfirm.Content=$"Agregar {owner.importEditors.Count} torneos";owner.importConfirm.IsEnabled=owner.importEditors.Count>0;
+      if(owner.importEditors.Count==0)advanced.IsExpanded=true;
     }
     internal void ApplyImageColumns()
     {
-      var columns=asb.ChooseImportColumns(imagePath);
+      var columns=owner.ChooseImportColumns(imagePath);
       if(columns==null)return;
       var text=ScheduleImport.ReadColumns(imageWords.Value,columns,ReadImageWidth(imagePath));
       if(string.IsNullOrWhiteSpace(text)){count.Text="No se encontraron filas en las columnas elegidas. Revisá los límites.";return;}
@@ -45,12 +45,12 @@ public partial class StreamApp : Window
     {
       try
       {
-        asb.SaveGrid();
-        var rows=asb.importEditors.Select(ReadRow).ToList();
-        foreach(var row in rows){row.Item1.Time=row.Item2;row.Item1.Name=row.Item3;row.Item1.BuyIn=row.Item4;row.Item1.SessionId=asb.settings.CurrentSessionId;row.Item1.ImportWarning="";}
-        asb.settings.Tournaments.AddRange(rows.Select(r=>r.Item1));
-        asb.Save();asb.RefreshGrid();dialog.Close();
-        asb.feedback.Text=$"Se agregaron {rows.Count} torneos a la sesión.";
+        owner.SaveGrid();
+        var rows=owner.importEditors.Select(ReadRow).ToList();
+        foreach(var row in rows){row.Item.Time=row.Time;row.Item.Name=row.Name;row.Item.BuyIn=row.BuyIn;row.Item.SessionId=owner.settings.CurrentSessionId;row.Item.ImportWarning="";}
+        owner.settings.Tournaments.AddRange(rows.Select(r=>r.Item));
+        owner.Save();owner.RefreshGrid();dialog.Close();
+        owner.feedback.Text=$"Se agregaron {rows.Count} torneos a la sesión.";
       }
       catch(Exception e){count.Text=e.Message;}
     }

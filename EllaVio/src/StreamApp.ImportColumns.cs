@@ -52,7 +52,7 @@ public partial class StreamApp : Window {
         double? start=null;
         void RefreshHint(){hint.Text=new[]{"Paso 1: arrastrá sobre la columna Nombre de la mesa.","Paso 2: ahora arrastrá sobre la columna Buy-in de la mesa.","Paso 3: arrastrá la columna Hora o usá el botón para omitirla."}[selected];foreach(var b in buttons)b.ClearValue(Control.BackgroundProperty);buttons[selected].Background=B("#8054E6");return;}
         foreach(var b in buttons)b.Click+=(_,_)=>RefreshHint();
-        Point LocalPosition(MouseEventArgs e)=>BridgeCore.MapImportPoint(e.GetPosition(canvas),new Point(canvas.ActualWidth,canvas.ActualHeight),new Point(width,height));
+        Point LocalPosition(MouseEventArgs e)=>ImportPointMapper.MapImportPoint(e.GetPosition(canvas),new Point(canvas.ActualWidth,canvas.ActualHeight),new Point(width,height));
         void Show(double left,double right){double min=Math.Min(left,right),max=Math.Max(left,right);bands[selected].Width=Math.Max(2,(max-min)*width);Canvas.SetLeft(bands[selected],min*width);}
         canvas.MouseLeftButtonDown+=(_,e)=>{start=Math.Max(0,Math.Min(1,LocalPosition(e).X/width));canvas.CaptureMouse();Show(start.Value,start.Value);};
         canvas.MouseMove+=(_,e)=>{if(start!=null)Show(start.Value,Math.Max(0,Math.Min(1,LocalPosition(e).X/width)));};
@@ -60,10 +60,10 @@ public partial class StreamApp : Window {
             if(selected<2&&max-min<.015){feedback.Text="Marcá un rango un poco más amplio y seleccionáte en la imagen.";start=null;return;}
             if(selected==0){map.NameLeft=selected==0?min:0;map.NameRight=selected==0?max:0;}else if(selected==1){map.BuyLeft=selected==1?min:0;map.BuyRight=selected==1?max:0;}else{map.TimeLeft=min;map.TimeRight=max;}start=null;if(selected<2)selected++;RefreshHint();return;};
         void Decline(){result=null;dialog.Close();}
-        var sb=Btn("Cargar formato",delegate{if(saved.SelectedItem==null)return;if(settings.ImportProfiles.TryGetValue(saved.SelectedItem+"",out var p)){if(!ValidImportColumns(p)){feedback.Text="El formato guardado está incompleto. Volvé a marcarlo en Guardar nuevo formato.";return;}map.NameLeft=p.NameLeft;map.NameRight=p.NameRight;map.BuyLeft=p.BuyLeft;map.BuyRight=p.BuyRight;map.TimeLeft=p.TimeLeft;map.TimeRight=p.TimeRight;}});
-        var nb=Btn("Guardar formato",delegate{string key=name.Text.Trim();if(key=="")return;settings.ImportProfiles[key]=map.Copy();Store.Save(settings);saved.ItemsSource=settings.ImportProfiles.Keys.OrderBy(x=>x).ToList();saved.SelectedItem=key;feedback.Text="Formato "+key+" guardado.";});
-        existing.Children.Add(sb);
-        existing.Children.Add(nb);
+        var loadFormat=Btn("Cargar formato",delegate{if(saved.SelectedItem==null)return;if(settings.ImportProfiles.TryGetValue(saved.SelectedItem+"",out var p)){if(!ValidImportColumns(p)){feedback.Text="El formato guardado está incompleto. Volvé a marcarlo en Guardar nuevo formato.";return;}map.NameLeft=p.NameLeft;map.NameRight=p.NameRight;map.BuyLeft=p.BuyLeft;map.BuyRight=p.BuyRight;map.TimeLeft=p.TimeLeft;map.TimeRight=p.TimeRight;}});
+        var saveFormat=Btn("Guardar formato",delegate{string key=name.Text.Trim();if(key=="")return;settings.ImportProfiles[key]=map.Copy();Store.Save(settings);saved.ItemsSource=settings.ImportProfiles.Keys.OrderBy(x=>x).ToList();saved.SelectedItem=key;feedback.Text="Formato "+key+" guardado.";});
+        existing.Children.Add(loadFormat);
+        existing.Children.Add(saveFormat);
         var skip=Btn("Sin columna de hora",delegate{selected=2;map.TimeLeft=-1;map.TimeRight=0;RefreshHint();});actions.Children.Add(skip);
         var apply=Btn("Aplicar columnas",delegate{if(map.NameLeft<0||map.BuyLeft<0||!ValidImportColumns(map)){feedback.Text="Marcá primero Nombre y Buy-in. Pulsá Apply.";return;}result=map;dialog.Close();});apply.Background=B("#8054E6");actions.Children.Add(apply);actions.Children.Add(Btn("Cancelar",Decline));
         RefreshHint();dialog.ShowDialog();return result;
@@ -125,4 +125,4 @@ public partial class StreamApp : Window {
     }
     static SolidColorBrush B(string s)=>(SolidColorBrush)new BrushConverter().ConvertFromString(s);
 }
-public static class BridgeCore{public static Point MapImportPoint(Point point,Point actualSize,Point imageSize)=>new(actualSize.X>0?point.X*imageSize.X/actualSize.X:point.X,actualSize.Y>0?point.Y*imageSize.Y/actualSize.Y:point.Y);}
+public static class ImportPointMapper{public static Point MapImportPoint(Point point,Point actualSize,Point imageSize)=>new(actualSize.X>0?point.X*imageSize.X/actualSize.X:point.X,actualSize.Y>0?point.Y*imageSize.Y/actualSize.Y:point.Y);}

@@ -6,7 +6,7 @@ public partial class StreamApp : Window
 {
   private sealed partial class ImportDialog
   {
-    public StreamApp asb;
+    public StreamApp owner;
     public TextBox input;
     public StackPanel preview;
     public TextBlock count;
@@ -15,7 +15,7 @@ public partial class StreamApp : Window
     public string imagePath;
     public JsonElement? imageWords;
     // One row read back from its boxes; SaveGrid uses it too, so the grid and the import refuse the same rows.
-    internal static (Tournament, string, string, decimal) ReadRow(RowFields f)
+    internal static (Tournament Item, string Time, string Name, decimal BuyIn) ReadRow(RowFields f)
     {
       var name = f.Name.Text.Trim(); var time = f.Time.Text.Trim();
       if (name.Length == 0) throw new System.Exception("Hay un torneo sin nombre. Escribí su nombre antes de guardar.");

@@ -51,7 +51,7 @@ public partial class StreamApp : Window {
         importConfirm = Btn("Agregar torneos", () => { }); importConfirm.Background = B("#8054E6"); bottom.Children.Add(importConfirm);
         var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var preview = new StackPanel(); scroller.Content = preview; shell.Children.Add(scroller);
-        var review = new ImportDialog { asb = this, input = input, preview = preview, count = count, advanced = advanced, dialog = dialog, imagePath = imagePath, imageWords = imageWords };
+        var review = new ImportDialog { owner = this, input = input, preview = preview, count = count, advanced = advanced, dialog = dialog, imagePath = imagePath, imageWords = imageWords };
         if (imagePath != null && imageWords != null) top.Children.Add(Btn("Elegir columnas / formato de otra sala", review.ApplyImageColumns));
     advancedStack.Children.Add(Btn("Volver a detectar torneos", review.ShowImportedRows));
         importConfirm.Click += review.ConfirmImport;
