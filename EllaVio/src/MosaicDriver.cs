@@ -50,10 +50,10 @@ public sealed class MosaicDriver{
   bool bounds=S(anchorTransform,"boundsType")!="OBS_BOUNDS_NONE"&&S(anchorTransform,"boundsType").Length>0;
   double aw=N(anchorTransform,bounds?"boundsWidth":"width"),
    ah=N(anchorTransform,bounds?"boundsHeight":"height");
-   int aa=(int)N(anchorTransform,"alignment",5);
+   int alignment=(int)N(anchorTransform,"alignment",5);
    double ax=N(anchorTransform,"positionX"),ay=N(anchorTransform,"positionY");
-   ax-=(aa&1)!=0?0:(aa&2)!=0?aw:aw/2;
-   ay-=(aa&4)!=0?0:(aa&8)!=0?ah:ah/2;
+   ax-=(alignment&1)!=0?0:(alignment&2)!=0?aw:aw/2;
+   ay-=(alignment&4)!=0?0:(alignment&8)!=0?ah:ah/2;
  area.X=(int)Math.Round(Math.Max(0,ax));area.Y=(int)Math.Round(Math.Max(0,ay));int edge=64;
   if(aw<edge||ah<edge){
    if(nativeSize is not null){
@@ -100,7 +100,7 @@ public sealed class MosaicDriver{
   validate();
   var item=One(await Items(scene),p.Source(i));
   await Place(scene,item,cells[i],sourceWidths[i],sourceHeights[i]);
- var refreshed=await Items(scene);anchor=One(refreshed,individual);
+ anchor=One(await Items(scene),individual);
  var index=(int)N(anchor,"sceneItemIndex");
  if(connection is StreamlabsConnection moveSlobs)await moveSlobs.PlaceMosaicAbove(scene,p.Source(i),individual);
  else await Ask("SetSceneItemIndex",new{sceneName=scene,sceneItemId=item.GetProperty("sceneItemId").Clone(),sceneItemIndex=index+1});

@@ -160,16 +160,16 @@ public static class Native
             throw new InvalidOperationException("No se pudo identificar esta mesa para OBS.");
         return ObsWindowKey.Create(windowTitle.ToString(), windowClass.ToString(), executable);
     }
-    public static bool TableTitle(string title, string identity)
+    public static bool IsPokerTableTitle(string title, string executable)
     {
         bool Match(string pattern) => System.Text.RegularExpressions.Regex.IsMatch(title, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         // Los navegadores pueden nombrar pestañas como los sitios de poker. El ejecutable es
         // la prueba: nunca una web abierta es una sesión de poker.
-        if (System.Text.RegularExpressions.Regex.IsMatch(identity, @"(?:^|[\\/])(?:chrome|msedge|firefox|brave|opera|vivaldi)\.exe$",
+        if (System.Text.RegularExpressions.Regex.IsMatch(executable, @"(?:^|[\\/])(?:chrome|msedge|firefox|brave|opera|vivaldi)\.exe$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return false;
 
-        bool knownClient = System.Text.RegularExpressions.Regex.IsMatch(identity + " " + title,
+        bool knownClient = System.Text.RegularExpressions.Regex.IsMatch(executable + " " + title,
             "ggpoker|ggnet|natural8|pokerstars|coin.?poker|\\bacr\\b|acr.?poker|americas.?cardroom|winning.?poker|888.?poker|pacific.?poker|champion.?poker|bc[ _-]*poker|kk[ _-]*poker|ignition|wpt.?global|party.?poker|ipoker|chico|betonline|tiger.?gaming",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (!knownClient) return false;
@@ -182,16 +182,15 @@ public static class Native
 
         // Dates inside titles are not table information.
         title = System.Text.RegularExpressions.Regex.Replace(title, @"\b\d{4}/\d{1,2}/\d{1,2}\b", "");
-        if (System.Text.RegularExpressions.Regex.IsMatch(identity, @"bc[ _-]*poker", System.Text.RegularExpressions.RegexOptions.IgnoreCase) &&
+        if (System.Text.RegularExpressions.Regex.IsMatch(executable, @"bc[ _-]*poker", System.Text.RegularExpressions.RegexOptions.IgnoreCase) &&
             Match(@"\b(?:tournament|torneo)\b") && !Match(@"\b(?:table|mesa)\s*[:#-]?\s*\d")) return false;
 
-        bool table = Match(@"\b(?:table|mesa)\s*[:#-]?\s*\d") ||
+        return Match(@"\b(?:table|mesa)\s*[:#-]?\s*\d") ||
             Match(@"\b(?:ciegas|blinds|stakes|limites|limits)\s*:?\s*(?:\$|€|£)?\d[\d.,]*\s*[|/–-]\s*(?:\$|€|£)?\d" ) ||
             Match(@"\b\d[\d.,]*\s*/\s*(?:\$|€|£)?\d[\d.,]*\b") ||
             Match(@"\b(?:NLH|PLO[456]?|NLHE)\b.*(?:\$|€)|(?:\$|€).*\b(?:hold.?em|omaha)\b");
-        return table;
     }
-    public static bool IsPokerTable(StreamWindow table) => TableTitle(table.Title, PathFor(table.Handle));
+    public static bool IsPokerTable(StreamWindow table) => IsPokerTableTitle(table.Title, PathFor(table.Handle));
 }
 
 public class ObsConnection : IDisposable

@@ -129,12 +129,12 @@ public sealed class StreamlabsRpc : IDisposable
                     }
                     return result.Clone();
                 }
-                if (message.TryGetProperty("result", out var event1) && event1.ValueKind == JsonValueKind.Object && event1.TryGetProperty("emitter", out var emitter1)
-                    && emitter1.GetString() == "PROMISE")
+                if (message.TryGetProperty("result", out var promiseEvent) && promiseEvent.ValueKind == JsonValueKind.Object && promiseEvent.TryGetProperty("emitter", out var promiseEmitter)
+                    && promiseEmitter.GetString() == "PROMISE")
                 {
-                    string resourceId = event1.GetProperty("resourceId").GetString()!;
-                    if (resourceId == promise) return PromiseValue(event1);
-                    if (early.Count < 32) early[resourceId] = event1.Clone();
+                    string resourceId = promiseEvent.GetProperty("resourceId").GetString()!;
+                    if (resourceId == promise) return PromiseValue(promiseEvent);
+                    if (early.Count < 32) early[resourceId] = promiseEvent.Clone();
                 }
             }
         }

@@ -138,34 +138,33 @@ public sealed class StreamlabsConnection : ObsConnection
             {
                 var area = pendingArea; pendingArea = null;
                 var source = await Source(input);
-                var target = source;
-                if (Str(target, "type") == "browser_source")
+                if (Str(source, "type") == "browser_source")
                 {
-                    var current = await rpc.Call(Resource(target), "getSettings");
+                    var current = await rpc.Call(Resource(source), "getSettings");
                     var merged = current.EnumerateObject().ToDictionary(x => x.Name, x => (object)x.Value.Clone());
                     foreach (var item in d.GetProperty("inputSettings").EnumerateObject()) merged[item.Name] = item.Value.Clone();
-                    await rpc.Call(Resource(target), "updateSettings", merged);
+                    await rpc.Call(Resource(source), "updateSettings", merged);
                     return Json(new { });
                 }
-                if (Str(target, "type") != "window_capture") throw new IOException("Elegí una fuente Captura de ventana de Streamlabs.");
+                if (Str(source, "type") != "window_capture") throw new IOException("Elegí una fuente Captura de ventana de Streamlabs.");
                 var settings = d.GetProperty("inputSettings");
                 var identity = Str(settings, "window");
-                if (ObsExactRouting.Choices(WindowProperties(await rpc.Call(Resource(target), "getPropertiesFormData")), identity) > 1) throw new IOException("Streamlabs no encuentra una única ventana para esa mesa.");
-                if (area is not null && area.SourceId != Str(target, "sourceId")) throw new IOException("La fuente cambió durante la selección. Volvé a intentar.");
-                var currentWindow = await rpc.Call(Resource(target), "getSettings");
-                var payload = currentWindow.EnumerateObject().ToDictionary(x => x.Name, x => (object)x.Value.Clone());
+                if (ObsExactRouting.Choices(WindowProperties(await rpc.Call(Resource(source), "getPropertiesFormData")), identity) > 1) throw new IOException("Streamlabs no encuentra una única ventana para esa mesa.");
+                if (area is not null && area.SourceId != Str(source, "sourceId")) throw new IOException("La fuente cambió durante la selección. Volvé a intentar.");
+                var currentSettings = await rpc.Call(Resource(source), "getSettings");
+                var payload = currentSettings.EnumerateObject().ToDictionary(x => x.Name, x => (object)x.Value.Clone());
                 payload["window"] = identity;
                 payload["priority"] = 1;
-                await rpc.Call(Resource(target), "updateSettings", payload);
+                await rpc.Call(Resource(source), "updateSettings", payload);
                 var confirmed = false;
                 for (var attempt = 0; attempt < 4; attempt++)
                 {
                     await Task.Delay(150);
-                    var recheck = await rpc.Call(Resource(target), "getSettings");
+                    var recheck = await rpc.Call(Resource(source), "getSettings");
                     if (string.Equals(Str(recheck, "window"), identity, StringComparison.OrdinalIgnoreCase)) { confirmed = true; break; }
                 }
                 if (!confirmed) throw new IOException("Streamlabs conservó la ventana anterior. Cerrá las propiedades de la captura y verificá que no haya otra herramienta cambiando esa fuente. Volvé a intentar.");
-                if (area is not null) await RestoreArea(target, area);
+                if (area is not null) await RestoreArea(source, area);
                 return Json(new { });
             }
             case "PressInputPropertiesButton":
@@ -193,14 +192,14 @@ public sealed class StreamlabsConnection : ObsConnection
         var crop = transform.GetProperty("crop");
         var width = Num(source, "width") - Num(crop, "left") - Num(crop, "right");
         var height = Num(source, "height") - Num(crop, "top") - Num(crop, "bottom");
-        var signX = Num(scale, "x", 1);
-        var signY = Num(scale, "y", 1);
-        width *= Math.Abs(signX);
-        height *= Math.Abs(signY);
+        var scaleX = Num(scale, "x", 1);
+        var scaleY = Num(scale, "y", 1);
+        width *= Math.Abs(scaleX);
+        height *= Math.Abs(scaleY);
         if (!double.IsFinite(width) || !double.IsFinite(height) || width < 1 || height < 1 || width > 90000 || height > 90000) throw new IOException("Elegí una ventana y ajustá su tamaño en Streamlabs antes de mantener el área.");
         var resource = Str(item, "resourceId");
         if (resource.Length == 0) throw new IOException("Streamlabs no identificó el elemento de la escena.");
-        var prepared = new Area(Str(source, "sourceId"), Str(scene, "id"), resource, width, height, Math.Sign(signX), Math.Sign(signY), transform.GetRawText(), sceneName is null);
+        var prepared = new Area(Str(source, "sourceId"), Str(scene, "id"), resource, width, height, Math.Sign(scaleX), Math.Sign(scaleY), transform.GetRawText(), sceneName is null);
         if (areas.TryGetValue(resource, out var saved) && saved.Transform == prepared.Transform) prepared = prepared with { Width = saved.Area.Width, Height = saved.Area.Height };
         pendingArea = prepared;
     }
@@ -215,12 +214,11 @@ public sealed class StreamlabsConnection : ObsConnection
         }
         var item = await rpc.Call(area.ItemResource, "getModel");
         if (item.GetProperty("transform").GetRawText() != area.Transform) throw new IOException("La mesa fue asignada. El tamaño se conserva como lo acabás de ajustar en Streamlabs.");
-        var preservedTransform = item.GetProperty("transform");
-        var crop = preservedTransform.GetProperty("crop");
-        var current = Num(model, "width") - Num(crop, "left") - Num(crop, "right");
-        var currentY = Num(model, "height") - Num(crop, "top") - Num(crop, "bottom");
-        if (current < 1 || currentY < 1) throw new IOException("La mesa fue asignada, pero Streamlabs todavía no informa su tamaño. Revisá la fuente.");
-        var factor = Math.Min(area.Width / current, area.Height / currentY);
+        var crop = item.GetProperty("transform").GetProperty("crop");
+        var currentWidth = Num(model, "width") - Num(crop, "left") - Num(crop, "right");
+        var currentHeight = Num(model, "height") - Num(crop, "top") - Num(crop, "bottom");
+        if (currentWidth < 1 || currentHeight < 1) throw new IOException("La mesa fue asignada, pero Streamlabs todavía no informa su tamaño. Revisá la fuente.");
+        var factor = Math.Min(area.Width / currentWidth, area.Height / currentHeight);
         if (!double.IsFinite(factor) || factor <= 0) throw new IOException("Streamlabs no informó un tamaño válido.");
         await rpc.Call(area.ItemResource, "setTransform", new { scale = new { x = area.SignX * factor, y = area.SignY * factor } });
         var saved = await rpc.Call(area.ItemResource, "getModel");
@@ -234,8 +232,7 @@ public sealed class StreamlabsConnection : ObsConnection
     }
     private async Task<JsonElement> MosaicScene(string name)
     {
-        var all = await MosaicScenes();
-        var found = all.Where(x => Str(x, "name") == name).ToArray();
+        var found = (await MosaicScenes()).Where(x => Str(x, "name") == name).ToArray();
         if (found.Length != 1) throw new IOException("La escena del mosaico falta o tiene un nombre repetido.");
         return found[0];
     }
