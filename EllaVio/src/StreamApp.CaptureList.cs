@@ -87,7 +87,7 @@ public partial class StreamApp : Window
                 Margin = new Thickness(0, 2, 0, 12)
             });
             var actions = new WrapPanel();
-            actions.Children.Add(Btn(entry.IsVideo ? "Ver video" : "Abrir captura", () => { try { if (entry.IsVideo) PlayHandVideo(entry); else Open(entry.File); } catch (Exception a) { feedback.Text = a.Message; } }));
+            actions.Children.Add(Btn(entry.IsVideo ? "Ver video" : "Abrir captura", () => { try { if (entry.IsVideo) PlayHandVideo(entry); else Open(entry.File); } catch (Exception error) { feedback.Text = error.Message; } }));
             actions.Children.Add(Btn(entry.Note.Length == 0 ? "Agregar nota" : "Editar nota", () => EditCaptureNote(entry)));
             var reviewed = new CheckBox { Content = "Revisada", IsChecked = entry.Reviewed, Margin = new Thickness(8, 0, 16, 8), VerticalAlignment = VerticalAlignment.Center };
             reviewed.Checked += (_, _) => { entry.Reviewed = true; SaveCaptures(); RenderCaptures(); };

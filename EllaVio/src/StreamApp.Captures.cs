@@ -49,7 +49,7 @@ public partial class StreamApp : Window
     bool licenseExpired;
     Window? streamPreview;
     Window? liveFrame;
-    nint frameHandle;
+    nint framedTable;
     bool capturing;
     bool stopping;
 

@@ -50,7 +50,7 @@ public partial class StreamApp : Window
     {
         RequireFocusConnection(); if (!ConfirmSetupMosaicRebuild()) return;
         var profile = FocusProfile(); var area = new int[focusArea.Length];
-        for (int i = 0; i < area.Length; i++) if (!PositiveInt(focusArea[i].Text, 0, i == 4 ? 200 : 16384, out area[i])) throw new IOException("Revisá el área: X, Y, ancho, alto y separación son números enteros. Usá 0 para ocupar la captura de mesas.");
+        for (int i = 0; i < area.Length; i++) if (!IntInRange(focusArea[i].Text, 0, i == 4 ? 200 : 16384, out area[i])) throw new IOException("Revisá el área: X, Y, ancho, alto y separación son números enteros. Usá 0 para ocupar la captura de mesas.");
         var individual = source.SelectedItem as string ?? throw new IOException("Elegí la captura de mesas de " + settings.Provider + ".");
         var tables = focusChoices.Take(profile.Count).Select(c => c.SelectedItem as StreamWindow ?? throw new IOException("Elegí una mesa abierta para cada lugar o usá Completar con mesas abiertas.")).ToArray();
         IdentifyFocusTables(tables); ValidateFocusTables(tables);

@@ -14,7 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 public partial class StreamApp : Window {
-    static bool PositiveInt(string text, int min, int max, out int value) => int.TryParse(text, out value) && value >= min && value <= max;
+    static bool IntInRange(string text, int min, int max, out int value) => int.TryParse(text, out value) && value >= min && value <= max;
     UIElement HandDurationControls(bool allowObsApply = true) {
         var panel = new StackPanel();
 
@@ -31,14 +31,14 @@ public partial class StreamApp : Window {
         TextBlock summary = T(HandDurationSummary, 13);
         panel.Children.Add(summary);
         before.TextChanged += (_, _) => {
-            if (!PositiveInt(before.Text, 15, 600, out int candidateBefore) || !PositiveInt(reaction.Text, 0, 60, out int candidateReaction)) { summary.Text = "Ingresá valores enteros válidos antes de aplicar."; return; }
+            if (!IntInRange(before.Text, 15, 600, out int candidateBefore) || !IntInRange(reaction.Text, 0, 60, out int candidateReaction)) { summary.Text = "Ingresá valores enteros válidos antes de aplicar."; return; }
             settings.HandBeforeSeconds = candidateBefore;
             settings.HandReactionSeconds = candidateReaction;
             summary.Text = HandDurationSummary;
             feedback.Text = "Duración preparada. Aplicala en OBS para conservarla.";
         };
         reaction.TextChanged += (_, _) => {
-            if (!PositiveInt(before.Text, 15, 600, out int candidateBefore) || !PositiveInt(reaction.Text, 0, 60, out int candidateReaction)) { summary.Text = "Ingresá valores enteros válidos antes de aplicar."; return; }
+            if (!IntInRange(before.Text, 15, 600, out int candidateBefore) || !IntInRange(reaction.Text, 0, 60, out int candidateReaction)) { summary.Text = "Ingresá valores enteros válidos antes de aplicar."; return; }
             settings.HandBeforeSeconds = candidateBefore;
             settings.HandReactionSeconds = candidateReaction;
             summary.Text = HandDurationSummary;
@@ -50,16 +50,16 @@ public partial class StreamApp : Window {
 
         var actions = new WrapPanel();
         actions.Children.Add(Btn("Guardar en Stream", () => {
-            if (!PositiveInt(before.Text, 15, 600, out int nextBefore)) { feedback.Text = "El tiempo anterior debe ser un número entero de 15 a 600 segundos."; return; }
-            if (!PositiveInt(reaction.Text, 0, 60, out int nextReaction)) { feedback.Text = "La reacción debe ser un número entero de 0 a 60 segundos."; return; }
+            if (!IntInRange(before.Text, 15, 600, out int nextBefore)) { feedback.Text = "El tiempo anterior debe ser un número entero de 15 a 600 segundos."; return; }
+            if (!IntInRange(reaction.Text, 0, 60, out int nextReaction)) { feedback.Text = "La reacción debe ser un número entero de 0 a 60 segundos."; return; }
             settings.HandBeforeSeconds = nextBefore;
             settings.HandReactionSeconds = nextReaction;
             Save();
             feedback.Text = "Duración guardada. El botón y los atajos usan " + (nextBefore + nextReaction).ToString() + " segundos.";
         }));
         if (allowObsApply) actions.Children.Add(Btn("Aplicar duración en OBS", () => {
-            if (!PositiveInt(before.Text, 15, 600, out int nextBefore)) { feedback.Text = "El tiempo anterior debe ser un número entero de 15 a 600 segundos."; return; }
-            if (!PositiveInt(reaction.Text, 0, 60, out int nextReaction)) { feedback.Text = "La reacción debe ser un número entero de 0 a 60 segundos."; return; }
+            if (!IntInRange(before.Text, 15, 600, out int nextBefore)) { feedback.Text = "El tiempo anterior debe ser un número entero de 15 a 600 segundos."; return; }
+            if (!IntInRange(reaction.Text, 0, 60, out int nextReaction)) { feedback.Text = "La reacción debe ser un número entero de 0 a 60 segundos."; return; }
             ApplyHandDuration(nextBefore, nextReaction);
         }));
         StyleHandButtons(actions);

@@ -159,21 +159,21 @@ public partial class StreamApp : Window
   private sealed class BadgeCommands
   {
     public nint handle;
-    public TableBadge captured;
+    public TableBadge badge;
     public BadgeSweep sweep;
     internal void CaptureTable() => sweep.owner.Run(CaptureTableAsync);
-    internal Task CaptureTableAsync() => sweep.owner.CaptureTable(captured.Table);
-    internal void ShowTable() => sweep.owner.QueueTableShow(captured,false);
+    internal Task CaptureTableAsync() => sweep.owner.CaptureTable(badge.Table);
+    internal void ShowTable() => sweep.owner.QueueTableShow(badge,false);
     internal void SaveTableHand()
     {
       if(sweep.owner.settings.Provider=="Streamlabs Desktop"){sweep.owner.ShowStreamlabsRecordingGuide();return;}
-      sweep.owner.SaveHand(captured.Table);
+      sweep.owner.SaveHand(badge.Table);
     }
-    internal void ShowTableOnly() => sweep.owner.QueueTableShow(captured,true);
+    internal void ShowTableOnly() => sweep.owner.QueueTableShow(badge,true);
     internal void OnDrag(object sender, MouseButtonEventArgs e)
     {
-      captured.Dragging=true;
-      try{captured.Window.DragMove();Native.Rect current=Native.Bounds(handle);DpiScale currentDpi=VisualTreeHelper.GetDpi(captured.Window);captured.OffsetX=captured.Window.Left-current.Left/currentDpi.DpiScaleX;captured.OffsetY=captured.Window.Top-current.Top/currentDpi.DpiScaleY;}catch (InvalidOperationException){}finally{captured.Dragging=false;}
+      badge.Dragging=true;
+      try{badge.Window.DragMove();Native.Rect current=Native.Bounds(handle);DpiScale currentDpi=VisualTreeHelper.GetDpi(badge.Window);badge.OffsetX=badge.Window.Left-current.Left/currentDpi.DpiScaleX;badge.OffsetY=badge.Window.Top-current.Top/currentDpi.DpiScaleY;}catch (InvalidOperationException){}finally{badge.Dragging=false;}
       e.Handled=true;
     }
   }

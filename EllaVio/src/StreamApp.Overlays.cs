@@ -24,13 +24,12 @@ public partial class StreamApp : Window
         }
         var panel=new StackPanel();
         var summary=SessionSummary.Calculate(settings);
-        var logoCard=new StackPanel();
+        var summaryCard=new StackPanel();
         var header=new DockPanel{Margin=new Thickness(0,0,0,16)};
         header.Children.Add(new TextBlock{Text="SESIÓN ACTUAL",FontSize=24,FontWeight=FontWeights.Bold,Foreground=B("#E9E9EF")});
-        var updated=new TextBlock{Text="act. "+DateTime.Now.ToString("HH:mm"),Foreground=B("#9295A1"),FontSize=17,HorizontalAlignment=HorizontalAlignment.Right};
-        header.Children.Add(updated);
+        header.Children.Add(new TextBlock{Text="act. "+DateTime.Now.ToString("HH:mm"),Foreground=B("#9295A1"),FontSize=17,HorizontalAlignment=HorizontalAlignment.Right});
         header.Children.Add(new TextBlock{Text="Órbita Stream",FontSize=14,FontWeight=FontWeights.SemiBold,Foreground=B("#C9AFFF"),HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(12,0,0,0)});
-        logoCard.Children.Add(header);
+        summaryCard.Children.Add(header);
         var deck=new UniformGrid{Columns=3};
         (string,string,string)[] cards=[("TORNEOS",summary.Tournaments.ToString(),"#E9E9EF"),
             ("ITM",summary.Itm==null?"—":$"{summary.Itm:0.0}%","#F6BC00"),
@@ -44,7 +43,7 @@ public partial class StreamApp : Window
             box.Children.Add(new TextBlock{Text=card.Item2,FontSize=27,Foreground=B(card.Item3),FontWeight=FontWeights.Bold,Margin=new Thickness(0,5,0,0)});
             deck.Children.Add(new Border{Background=B("#191D20"),CornerRadius=new CornerRadius(13),Padding=new Thickness(16),Margin=new Thickness(0,0,9,9),Child=box});
         }
-        logoCard.Children.Add(deck);
+        summaryCard.Children.Add(deck);
         var curve=summary.Curve.ToList();
         if(curve.Count<2)curve.Add(0);
         decimal min=curve.Min(),max=curve.Max();
@@ -52,8 +51,8 @@ public partial class StreamApp : Window
         var geo=new PathFigure{StartPoint=new Point(0,64-(double)((curve[0]-min)/range)*54)};
         for(int i=1;i<curve.Count;i++)geo.Segments.Add(new LineSegment(new Point(i*800.0/(curve.Count-1),64-(double)((curve[i]-min)/range)*54),true));
         var stroke=new Path{Data=new PathGeometry(new[]{geo}),Stroke=B("#26C66B"),StrokeThickness=3,Height=70,Stretch=Stretch.Fill,Margin=new Thickness(0,16,0,0)};
-        logoCard.Children.Add(stroke);
-        panel.Children.Add(new Border{Background=B("#0C0F12"),CornerRadius=new CornerRadius(20),Padding=new Thickness(22),Child=logoCard,Margin=new Thickness(0,0,0,16)});
+        summaryCard.Children.Add(stroke);
+        panel.Children.Add(new Border{Background=B("#0C0F12"),CornerRadius=new CornerRadius(20),Padding=new Thickness(22),Child=summaryCard,Margin=new Thickness(0,0,0,16)});
         var scheduleCard=new StackPanel();
         scheduleCard.Children.Add(new TextBlock{Text="Órbita Stream",FontSize=14,FontWeight=FontWeights.SemiBold,Foreground=B("#C9AFFF"),HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,0,0,8)});
         scheduleCard.Children.Add(new TextBlock{Text="GRILLA DE LA SESIÓN",FontSize=23,FontWeight=FontWeights.Bold,Foreground=B("#E9E9EF"),Margin=new Thickness(0,0,0,16)});
@@ -99,9 +98,9 @@ public partial class StreamApp : Window
             var h=new WindowInteropHelper(overlay).Handle;
             SetWindowDisplayAffinity(h,0x00000011);
             SetWindowLongPtr(h,-8,owner);
-            var ex=GetWindowLongPtr(h,-20).ToInt64();
+            var exStyle=GetWindowLongPtr(h,-20).ToInt64();
             const long noActivate=0x08000000,toolWindow=0x00000080,transparent=0x00000020;
-            SetWindowLongPtr(h,-20,new IntPtr(ex|noActivate|toolWindow|(clickThrough?transparent:0)));
+            SetWindowLongPtr(h,-20,new IntPtr(exStyle|noActivate|toolWindow|(clickThrough?transparent:0)));
             HwndSource.FromHwnd(h)?.AddHook(static(IntPtr hwnd,int msg,IntPtr wParam,IntPtr lParam,ref bool handled)=>IntPtr.Zero);
         };
     }

@@ -132,7 +132,7 @@ public partial class StreamApp : Window
         panel.Children.Add(Btn("Guardar resultado", () =>
         {
             decimal won = 0;
-            if (cash.Text.Trim().Length > 0 && !ScheduleImport.Money(cash.Text, out won) || !PositiveInt(place.Text.Trim().Length == 0 ? "0" : place.Text.Trim(), 0, 100000, out int at)) { error.Text = "Revisá el cobro y el puesto."; return; }
+            if (cash.Text.Trim().Length > 0 && !ScheduleImport.Money(cash.Text, out won) || !IntInRange(place.Text.Trim().Length == 0 ? "0" : place.Text.Trim(), 0, 100000, out int at)) { error.Text = "Revisá el cobro y el puesto."; return; }
             item.Cash = won; item.Place = at; item.Status = won > 0 ? "Cobré" : "Afuera";
             item.StartedAt ??= DateTime.Now; item.FinishedAt ??= DateTime.Now;
             Save(); RefreshGrid(); dialog.Close();

@@ -71,8 +71,7 @@ public partial class StreamApp : Window
         var panel=new StackPanel();panel.Children.Add(new TextBlock{Text=title,FontSize=17,FontWeight=FontWeights.SemiBold,Margin=new(0,0,0,7),Foreground=B("#E9DFF8")});
         if(description.Length> 0)panel.Children.Add(new TextBlock{Text=description,FontSize=12,Foreground=B("#A89CB7"),TextWrapping=TextWrapping.Wrap,Margin=new(0,0,0,18)});
         panel.Children.Add(content);
-        var card=new Border{Background=RaisedSurface("#262033","#181622"),BorderBrush=RaisedSurface("#655277","#302839"),BorderThickness=new(1),CornerRadius=new(16),Padding=new(22),Margin=new(0,0,0,20),Child=panel,Effect=new System.Windows.Media.Effects.DropShadowEffect{Color=Colors.Black,BlurRadius=14,ShadowDepth=4,Opacity=.24}};
-        return card;
+        return new Border{Background=RaisedSurface("#262033","#181622"),BorderBrush=RaisedSurface("#655277","#302839"),BorderThickness=new(1),CornerRadius=new(16),Padding=new(22),Margin=new(0,0,0,20),Child=panel,Effect=new System.Windows.Media.Effects.DropShadowEffect{Color=Colors.Black,BlurRadius=14,ShadowDepth=4,Opacity=.24}};
     }
     private UIElement Field(string label,UIElement control)
     {

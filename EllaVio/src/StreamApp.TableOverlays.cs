@@ -27,7 +27,7 @@ public partial class StreamApp : Window
                 badge.Window.AllowsTransparency = false;
                 badge.Window.Background = B("#171923");
                 tableBadges[h] = badge;
-                var commands = new BadgeCommands { handle = h, captured = badge, sweep = sweep };
+                var commands = new BadgeCommands { handle = h, badge = badge, sweep = sweep };
                 var tray = new Grid();
                 tray.ColumnDefinitions.Add(new() { Width = new(18) }); tray.ColumnDefinitions.Add(new() { Width = new(74) });
                 tray.ColumnDefinitions.Add(new()); tray.ColumnDefinitions.Add(new() { Width = new(86) }); tray.ColumnDefinitions.Add(new() { Width = new(76) });
@@ -134,15 +134,15 @@ public partial class StreamApp : Window
         }
         UpdateStripHighlights(); SyncLiveFrame();
     }
-    void CloseLiveFrame() { liveFrame?.Close(); liveFrame = null; frameHandle = 0; }
+    void CloseLiveFrame() { liveFrame?.Close(); liveFrame = null; framedTable = 0; }
     void SyncLiveFrame()
     {
         var table = liveHandle;
         if (stopping || capturing || obs?.Connected != true || table == 0 || !Native.IsWindow(table) || !Native.IsWindowVisible(table) || Native.IsIconic(table)) { CloseLiveFrame(); return; }
-        if (liveFrame is null || frameHandle != table)
+        if (liveFrame is null || framedTable != table)
         {
             CloseLiveFrame();
-            frameHandle = table;
+            framedTable = table;
             liveFrame = Overlay();
             liveFrame.IsHitTestVisible = false;
             var frame = new Grid { IsHitTestVisible = false };

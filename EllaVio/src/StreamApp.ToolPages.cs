@@ -24,7 +24,7 @@ PageHeading("Fondos para tu stream","Los 8 diseños originales, en PNG con trans
 var grid=new System.Windows.Controls.Primitives.UniformGrid{Columns=2};body.Children.Add(grid);
 for(int i=0;i<BackgroundIds.Length;i++){var id=BackgroundIds[i];var name=BackgroundNames[i];
 var content=new StackPanel();content.Children.Add(new Border{Background=B("#333344"),Child=new Image{Source=BackgroundBitmap(id),Stretch=Stretch.Uniform}});content.Children.Add(T("PNG transparente · 1672 × 941",12));
-content.Children.Add(Btn("Ver en grande",()=>{var window=new Window{Owner=this,Title=name,Width=1100,Height=720,Background=B("#333344"),Content=new Image{Source=BackgroundBitmap(id),Stretch=Stretch.Uniform}};window.Show();}));
+content.Children.Add(Btn("Ver en grande",()=>new Window{Owner=this,Title=name,Width=1100,Height=720,Background=B("#333344"),Content=new Image{Source=BackgroundBitmap(id),Stretch=Stretch.Uniform}}.Show()));
 content.Children.Add(Btn("Guardar PNG",()=>{var dialog=new Microsoft.Win32.SaveFileDialog{Filter="PNG transparente|*.png",FileName="Overlay - "+name+".png"};if(dialog.ShowDialog(this)==true){File.WriteAllBytes(dialog.FileName,BackgroundBytes(id));feedback.Text="PNG guardado con su transparencia original.";}}));
 grid.Children.Add(Card(name,"",content));}
 }

@@ -250,7 +250,7 @@ public partial class StreamApp : Window
         int p; if (!int.TryParse(port.Text, out p) || p < 1 || p > 65535) throw new Exception("Ingresá un puerto válido.");
         obs?.Dispose();
         obs = settings.Provider == "Streamlabs Desktop"
-            ? (ObsConnection)new StreamlabsConnection()
+            ? new StreamlabsConnection()
             : new ObsConnection();
         try
         {
@@ -321,8 +321,7 @@ public partial class StreamApp : Window
             return;
         }
         var text = Store.OcrText(json.RootElement);
-        var dialog = BuildImportDialog(text, path, json.RootElement.Clone());
-        dialog.ShowDialog();
+        BuildImportDialog(text, path, json.RootElement.Clone()).ShowDialog();
     }
     void ReviewImport(string text) { BuildImportDialog(text, null).ShowDialog(); }
     static string Amount(decimal value)
