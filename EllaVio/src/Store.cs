@@ -126,19 +126,22 @@ public sealed class MosaicCaptureTitles : IDisposable
     }
     public void Sync()
     {
-        Drain();
+        Drain(); Exception failed=null;
         foreach(var item in entries.ToArray())
         {
             if(!Alive(item.Key,item.Value)){entries.Remove(item.Key);continue;}
-            Ensure(item.Key);
+            try{Ensure(item.Key);}catch(Exception ex){failed??=ex;}
         }
+        if(failed!=null)throw failed;
     }
     internal void RestoreAll()
     {
+        Exception failed=null;
         foreach(var item in entries.ToArray())
-            if(Alive(item.Key,item.Value)&&Title(item.Key)==item.Value.Applied)
-                Write(item.Key,item.Value.Original);
+            try{if(Alive(item.Key,item.Value)&&Title(item.Key)==item.Value.Applied)
+                Write(item.Key,item.Value.Original);}catch(Exception ex){failed??=ex;}
         entries.Clear();
+        if(failed!=null)throw failed;
     }
     public void Dispose()
     {

@@ -128,21 +128,21 @@ public partial class StreamApp : Window
         if (!capturesReadable) return;
         var dialog = new OpenFileDialog { Title = "Importar capturas anteriores", Filter = "Capturas PNG|*.png", Multiselect = true };
         if (dialog.ShowDialog(this) != true) return;
-        int imported = 0;
+        int imported = 0; var errors = new List<string>();
         string folder = Path.Combine(Store.Root, "Capturas"); Directory.CreateDirectory(folder);
         foreach (var file in dialog.FileNames)
         {
-            if (captures.Any(c => string.Equals(c.File, file, StringComparison.OrdinalIgnoreCase))) continue;
+            if (captures.Any(c => string.Equals(c.File, file, StringComparison.OrdinalIgnoreCase) || string.Equals(c.SourceFile, file, StringComparison.OrdinalIgnoreCase))) continue;
             string target = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".png");
             try
             {
                 File.Copy(file, target);
-                captures.Add(new StudyCapture { File = target, Title = Path.GetFileNameWithoutExtension(file), Room = "Sin identificar", Time = File.GetLastWriteTime(file) });
+                captures.Add(new StudyCapture { File = target, SourceFile = file, Title = Path.GetFileNameWithoutExtension(file), Room = "Sin identificar", Time = File.GetLastWriteTime(file) });
                 imported++;
             }
-            catch (Exception error) { feedback.Text = "No se pudo importar " + Path.GetFileName(file) + ": " + error.Message; }
+            catch (Exception error) { errors.Add("No se pudo importar " + Path.GetFileName(file) + ": " + error.Message); }
         }
-        SaveCaptures(); capturePage = 0; RenderCaptures(); feedback.Text = $"{imported} capturas importadas. Los originales se conservaron.";
+        bool saved = SaveCaptures(); capturePage = 0; RenderCaptures(); if (saved) feedback.Text = string.Join("\n", errors.Prepend($"{imported} capturas importadas. Los originales se conservaron."));
     }
     private void DeleteCaptures(HashSet<string> ids)
     {

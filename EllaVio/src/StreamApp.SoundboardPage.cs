@@ -221,9 +221,9 @@ public partial class StreamApp : Window {
         if (RegisterHotKey(hwnd, 999, 7 | 0x4000, 0x20)) soundHotkeys[999] = "stop-all"; else soundMessage.Text = "El atajo para Detener todos está ocupado. Usá el botón.";
         for (int i = 0; i < soundBook.Clips.Count; i++) {
             var clip = soundBook.Clips[i]; if (clip.Shortcut.Key == 0) continue;
-            if (registeredShortcuts.Values.Any(s => s.Key == clip.Shortcut.Key && s.Modifiers == clip.Shortcut.Modifiers) ||
-                !RegisterHotKey(hwnd, 1000 + i, clip.Shortcut.Modifiers | 0x4000, clip.Shortcut.Key))
-                soundKeyIssues[clip.Id] = Marshal.GetLastWin32Error() == 5 ? "Windows bloqueó el atajo · Usá el botón" : "Atajo ocupado · Cambialo en Editar";
+            bool appShortcut = registeredShortcuts.Values.Any(s => s.Key == clip.Shortcut.Key && s.Modifiers == clip.Shortcut.Modifiers);
+            if (appShortcut || !RegisterHotKey(hwnd, 1000 + i, clip.Shortcut.Modifiers | 0x4000, clip.Shortcut.Key))
+                soundKeyIssues[clip.Id] = !appShortcut && Marshal.GetLastWin32Error() == 5 ? "Windows bloqueó el atajo · Usá el botón" : "Atajo ocupado · Cambialo en Editar";
             else soundHotkeys[1000 + i] = clip.Id;
         }
         if (activePage == "Sonidos") RenderSoundPads();
